@@ -15,7 +15,7 @@ public class LokiLogger : IDisposable
     private readonly Task _worker;
     private readonly int _batchSize;
 
-    public LokiLogger(string label, string appName, int batchSize, int maxQueueSize = 5000)
+    public LokiLogger(string label, string appName, int batchSize, int maxQueueSize = 5000, string? address = null)
     {
         _labelName = label;
         _labelValue = appName;
@@ -24,7 +24,7 @@ public class LokiLogger : IDisposable
         _cts = new CancellationTokenSource();
         
         _httpService = new(
-            new HttpClient { BaseAddress = new Uri("https://loki-logger.logs.example") }, 
+            new HttpClient { BaseAddress = new Uri(address ?? "https://loki-logger.logs.example") }, 
             new SelfLogger(this));
         
         // The worker starts in the constructor, so the instance begins polling before any caller
@@ -165,7 +165,8 @@ public class LokiLogger : IDisposable
     }
 
     /// <summary>
-    /// Routes HTTP warnings and errors back into the same queue as internal entries.
+    /// Routes HTTP warnings and errors back into the same queue as internal entries; Warning and
+    /// Error are ILogger's own, which render the message template through Write.
     /// </summary>
     private sealed class SelfLogger(LokiLogger parent) : ILogger
     {
@@ -179,16 +180,6 @@ public class LokiLogger : IDisposable
 
             parent.Log(logEvent.Level.ToString(), message, true);
         }
-
-        /// <summary>
-        /// Serilog-style named placeholders such as {Url} do not match string.Format syntax, so a
-        /// message containing them fails to format.
-        /// </summary>
-        public void Warning(string msg, params object?[] args) => 
-            parent.Log("Warning", string.Format(msg, args ?? []), true);
-
-        public void Error(string msg, params object?[] args) => 
-            parent.Log("Error", string.Format(msg, args ?? []), true);
     }
 
     private sealed class LogItem

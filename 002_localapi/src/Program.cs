@@ -23,6 +23,8 @@ else
     stringConnection1 = "Server=localhost;UserId=postgres;Password=<db-password>;Port=5432;Database=Users;";
     stringConnection = "Server=localhost;UserId=postgres;Password=<db-password>;Port=5432;Database=AcloDB;";
 }
+stringConnection1 = builder.Configuration.GetConnectionString("Users") ?? stringConnection1;
+stringConnection = builder.Configuration.GetConnectionString("AcloDB") ?? stringConnection;
 // Identity data and application data are kept in two separate databases, each with its own
 // context.
 builder.Services.AddDbContext<AuthDbContext>(options => options.UseNpgsql(stringConnection1));
@@ -39,7 +41,7 @@ var fileLogPath = OperatingSystem.IsWindows()
 // The file sink does not create its folder, so the directory is made before logging starts.
 Directory.CreateDirectory(Path.GetDirectoryName(fileLogPath)!);
 
-var lokiLogger = new LokiSinkSerilog.LokiLogger("app", loki, 100, 5000);
+var lokiLogger = new LokiSinkSerilog.LokiLogger("app", loki, 100, 5000, builder.Configuration["Loki:Address"]);
 
 Log.Logger = new LoggerConfiguration()
     .MinimumLevel.Information()

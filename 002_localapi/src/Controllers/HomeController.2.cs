@@ -178,7 +178,7 @@ namespace local_api.Controllers
 
 
                 var now = DateTime.UtcNow;
-                var receivedHistory = await DbWork.SaveHistoryEvent(_settings, resultValid.ToString(), user.Id, temperature.ToString(CultureInfo.InvariantCulture), _manyFaces, now);
+                var receivedHistory = await DbWork.SaveHistoryEvent(_settings, resultValid?.ToString(), user.Id, temperature.ToString(CultureInfo.InvariantCulture), _manyFaces, now);
 
                 if (receivedHistory != null)
                 {

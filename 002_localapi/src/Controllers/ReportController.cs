@@ -5,7 +5,6 @@ using local_api.Models.Web;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using Serilog;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http.HttpResults;
 using local_api.Models.Database;
@@ -45,7 +44,7 @@ namespace local_api.Controllers
                 {
                     var reportData = await dbContext.HistoryEvents
                             .Include(x => x.User)
-                            .Where(s => s.DateTime >= requestData.Start.ToUniversalTime() && s.DateTime <= requestData.End.ToUniversalTime() && s.User.Status != StatusEnum.BLOCKED)
+                            .Where(s => s.DateTime >= requestData.Start.ToUniversalTime() && s.DateTime <= requestData.End.ToUniversalTime() && s.User.Status != UserStatus.Removed)
                             .Select(x => new { RecordId = x.Id, CardId = x.UserId, x.User.Name, x.User.Role, x.Temperature, x.Alcohol })
                             .OrderBy(x => x.RecordId)
                             .ToArrayAsync();
@@ -71,7 +70,7 @@ namespace local_api.Controllers
 
             Settings? settings = await DbWork.ReadSmtpParams();
 
-            if (settings.SmtpServerAddress != null && requestData!=null && requestData.SendMail)
+            if (settings?.SmtpServerAddress != null && requestData!=null && requestData.SendMail)
             {
                 using var mailStream = new MemoryStream(xlsxData);
                 mailStream.Position = 0;

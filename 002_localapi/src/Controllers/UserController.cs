@@ -11,7 +11,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Open.Nat;
 using System.Text.Json;
-using static local_api.Data.Database.HandlerDatabaseManipulation;
+using static local_api.Data.Database.TerminalDatabaseManipulation;
 using static local_api.Service.EmulationService;
 using static System.Net.WebRequestMethods;
 
@@ -39,7 +39,7 @@ namespace local_api.Controllers
 
         [HttpPost]                                                                                                                                                                                                                                        
         [Authorize(Roles = "Admin,Operator")]
-        public async Task<IActionResult> CreateNewUser([FromForm] string userInfo, [FromForm] IFormFile? userImage)
+        public async Task<IActionResult> CreateNewUser([FromForm] string userInfo, IFormFile? userImage)
         {
             var user = JsonSerializer.Deserialize<FaceModel>(userInfo);
 

@@ -7,12 +7,12 @@ namespace local_api.Service
     {
         private readonly ILogger<ClipExportWorker> _logger;
         private readonly IClipExportQueue _queue;
-        private readonly RecordService _recorder;
+        private readonly StreamTestRecordingService _recorder;
 
         public ClipExportWorker(
             ILogger<ClipExportWorker> logger,
             IClipExportQueue queue,
-            RecordService recorder
+            StreamTestRecordingService recorder
         )
         {
             _logger = logger;

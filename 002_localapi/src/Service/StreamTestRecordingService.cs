@@ -314,5 +314,52 @@ namespace local_api.Service
             }
             return outputFile;
         }
+
+        /// <summary>
+        /// Cuts the span from preMin minutes before the event to postMin minutes after it out of the
+        /// continuous recording into the participant folder of clipName and returns its path.
+        /// </summary>
+        public async Task<string> ExportClipAsync(DateTimeOffset eventUtc, string clipName, int preMin, int postMin)
+        {
+            var from = eventUtc.AddMinutes(-preMin).UtcDateTime;
+            var to = eventUtc.AddMinutes(postMin).UtcDateTime;
+
+            // Segments are written one after another, so a segment covers the time from the last
+            // write of the one before it to its own last write.
+            var segments = Directory.GetFiles(_GetDailyRecordingDir(), "*.ts").OrderBy(f => f).ToList();
+            int first = segments.FindIndex(f => File.GetLastWriteTimeUtc(f) >= from);
+            if (first < 0)
+                throw new FileNotFoundException("No recording covers the clip", clipName);
+            int last = segments.FindIndex(first, f => File.GetLastWriteTimeUtc(f) >= to);
+            var parts = segments.GetRange(first, (last < 0 ? segments.Count - 1 : last) - first + 1);
+            var segmentStart = first > 0 ? File.GetLastWriteTimeUtc(segments[first - 1]) : from;
+            var offset = Math.Max(0, (from - segmentStart).TotalSeconds);
+
+            string outputPath = Path.Combine(_GetOrCreateShortRecordingsDir(clipName), $"{clipName}_{eventUtc:dd-MM-yyyy_HH-mm-ss}.mkv");
+            string listFile = Path.Combine(_GetDailyRecordingDir(), $"clip_{Guid.NewGuid():N}.txt");
+            await File.WriteAllLinesAsync(listFile, parts.Select(f => $"file '{f}'"));
+            try
+            {
+                var p = new Process();
+                p.StartInfo.FileName = "ffmpeg";
+                foreach (var arg in new[] { "-y", "-f", "concat", "-safe", "0", "-i", listFile,
+                             "-ss", offset.ToString(CultureInfo.InvariantCulture),
+                             "-t", (to - from).TotalSeconds.ToString(CultureInfo.InvariantCulture),
+                             "-c", "copy", outputPath })
+                    p.StartInfo.ArgumentList.Add(arg);
+                p.StartInfo.RedirectStandardError = true;
+                p.StartInfo.UseShellExecute = false;
+                p.Start();
+                string error = await p.StandardError.ReadToEndAsync();
+                await p.WaitForExitAsync();
+                if (p.ExitCode != 0)
+                    throw new InvalidOperationException($"ffmpeg exited with {p.ExitCode}: {error}");
+            }
+            finally
+            {
+                File.Delete(listFile);
+            }
+            return outputPath;
+        }
     }
 }

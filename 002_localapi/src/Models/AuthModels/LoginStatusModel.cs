@@ -2,6 +2,8 @@ namespace local_api.Models.AuthModels;
 
 public class LoginStatusModel
 {
+    public LoginStatusModel(bool status, string role) => (Status, Role) = (status, role);
+
     /// <summary>
     /// True when login succeeded; Role is the role granted.
     /// </summary>

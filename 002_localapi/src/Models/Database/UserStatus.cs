@@ -6,6 +6,8 @@ namespace local_api.Models.Database
     public enum UserStatus
     {
         NotRemoved,
-        Removed
+        Removed,
+        Normal,
+        Driver
     }
 }

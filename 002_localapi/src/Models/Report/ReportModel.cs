@@ -1,0 +1,9 @@
+namespace local_api.Models.Report;
+
+public class ReportModel
+{
+    public DateTime Start { get; set; }
+    public DateTime End { get; set; }
+    public bool SendMail { get; set; }
+    public bool SendTelegram { get; set; }
+}

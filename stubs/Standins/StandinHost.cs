@@ -1,0 +1,27 @@
+namespace Standins;
+
+/// <summary>
+/// One web host serving every HTTP stand-in, each on its own port of 127.0.0.1.
+/// </summary>
+public static class StandinHost
+{
+    public const int Loki = 3100, Alcotester = 5101, Terminal = 5102, SyncServer = 5103;
+
+    public static WebApplication Create(params string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        builder.WebHost.UseUrls(new[] { Loki, Alcotester }.Select(port => $"http://127.0.0.1:{port}").ToArray());
+        var app = builder.Build();
+        LokiStandin.Map(app.MapGroup("").RequireHost($"*:{Loki}"));
+        AlcotesterStandin.Map(app.MapGroup("").RequireHost($"*:{Alcotester}"), app.Configuration);
+        return app;
+    }
+
+    /// <summary>
+    /// Device answers keep the member names as written: their readers match them case-sensitively.
+    /// </summary>
+    public static readonly System.Text.Json.JsonSerializerOptions AsWritten = new();
+
+    public static void Print(string standin, string text) => Console.WriteLine($"[{standin}] {text}");
+}

@@ -13,6 +13,7 @@ public static class AlcotesterStandin
     public static string SerialNumber = "SN-0001";
     public static string ValidationDate = "2026-01-15";
     public static TimeSpan CleaningTime = TimeSpan.FromSeconds(1);
+    public static readonly System.Collections.Concurrent.ConcurrentQueue<string> Commands = new();
     private static DateTime _measuringUntil = DateTime.MinValue;
 
     public static void Map(IEndpointRouteBuilder app, IConfiguration configuration)
@@ -22,6 +23,7 @@ public static class AlcotesterStandin
         {
             using var body = await JsonDocument.ParseAsync(request.Body);
             var command = body.RootElement;
+            Commands.Enqueue(command.GetRawText());
             StandinHost.Print("alcotester", command.GetRawText());
 
             if (command.TryGetProperty("startTest", out _))

@@ -1,0 +1,266 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using local_api.Models.Database;
+using local_api.Models.Tablet;
+using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.EntityFrameworkCore;
+using Standins;
+
+namespace local_api.Tests;
+
+/// <summary>
+/// The test cycle: CycleStart, TriggerTest and the loop screens (jobs C, F, I).
+/// </summary>
+[Collection("app")]
+public class CycleTests(AppFixture app)
+{
+    private const string Image = "data:image/jpeg;base64,/9j/4AAQSkZJRg==";
+
+    public static async Task<User> AddUserAsync(string id, string role = "Матрос", string extraProperty1 = "")
+    {
+        var user = new User
+        {
+            Id = id, Name = $"Тестов {id} Тестович", Sex = "male", IdTerminal = "", Role = role,
+            ExtraProperty1 = extraProperty1, ChangeTime = DateTime.UtcNow
+        };
+        await using var db = AppFixture.NewDbContext();
+        db.Users.Add(user);
+        await db.SaveChangesAsync();
+        return user;
+    }
+
+    public static Task<HttpResponseMessage> PostCycleAsync(bool isTest, double alcohol, params FaceModel[] faces) =>
+        AppFixture.NewClient().PostAsJsonAsync($"/api/Home/CycleStart?alcohol={alcohol.ToString(System.Globalization.CultureInfo.InvariantCulture)}",
+            new TabletEventModel { faces = faces, isTest = isTest });
+
+    public static FaceModel Face(User user) =>
+        new() { Recognized = true, Name = user.Name, UserId = user.Id, Image = Image, Temperature = 36.6, PersonId = "" };
+
+    public static async Task<List<HistoryEvent>> EventsOfAsync(string userId, int atLeast = 1) =>
+        await StartupTests.WaitForAsync(async () =>
+        {
+            await using var db = AppFixture.NewDbContext();
+            return await db.HistoryEvents.Where(e => e.UserId == userId).ToListAsync();
+        }, events => events.Count >= atLeast);
+
+    /// <summary>
+    /// Saves the settings through the API as an Admin does, so CycleStart works with them.
+    /// </summary>
+    public static async Task SaveSettingsAsync(Action<Settings> change)
+    {
+        using var admin = await AppFixture.LoginAsync();
+        var settings = (await admin.GetFromJsonAsync<Settings>("/api/Home/GetSettings"))!;
+        change(settings);
+        (await admin.PostAsJsonAsync("/api/Home/SaveSettings", settings)).EnsureSuccessStatusCode();
+    }
+
+    [Fact]
+    public async Task KnownUserIsMeasuredByTheAlcotesterAndTheScreensAreTold()
+    {
+        var user = await AddUserAsync("cycle-alcotester");
+        await using var screen = await LoopListener.ConnectAsync();
+        AlcotesterStandin.Reading = 0.25;
+        try
+        {
+            Assert.Equal(HttpStatusCode.OK, (await PostCycleAsync(false, 0, Face(user))).StatusCode);
+        }
+        finally
+        {
+            AlcotesterStandin.Reading = 0;
+        }
+
+        var passEvent = Assert.Single(await EventsOfAsync(user.Id));
+        Assert.Equal(EventStatus.declined, passEvent.Status);
+        Assert.Equal(0.25, passEvent.Alcohol);
+        Assert.Contains(screen.Starts, s => s.GetProperty("name").GetString() == user.Name);
+        var end = Assert.Single(screen.Results);
+        Assert.Equal(0.25, end.GetProperty("value").GetDouble());
+        Assert.False(end.GetProperty("accessAllow").GetBoolean());
+        // Stopped, then polled until the cleaning is over.
+        Assert.Contains(screen.Ends, e => e.GetProperty("cleaning").ValueKind == JsonValueKind.True);
+        var commands = AlcotesterStandin.Commands.ToArray();
+        Assert.Contains(commands, c => c.Contains("stopTest"));
+        Assert.Contains(commands, c => c.Contains("getStat"));
+    }
+
+    [Theory]
+    [InlineData(0.0, EventStatus.accepted, true)]
+    [InlineData(0.12, EventStatus.declined, false)]
+    public async Task TestModeTakesTheReadingFromTheQuery(double alcohol, EventStatus status, bool allowed)
+    {
+        var user = await AddUserAsync($"cycle-test-mode-{alcohol}");
+        await using var screen = await LoopListener.ConnectAsync();
+        await PostCycleAsync(true, alcohol, Face(user));
+
+        Assert.Equal(status, Assert.Single(await EventsOfAsync(user.Id)).Status);
+        var end = await StartupTests.WaitForAsync(() => Task.FromResult(screen.Results.ToList()), r => r.Count > 0);
+        Assert.Equal(allowed, Assert.Single(end).GetProperty("accessAllow").GetBoolean());
+    }
+
+    [Fact]
+    public async Task UnknownFaceIsStoredAsUnidentifiedAndNoEventIsStored()
+    {
+        await using var screen = await LoopListener.ConnectAsync();
+        int before;
+        await using (var db = AppFixture.NewDbContext())
+            before = await db.UnIdentifiedUser.CountAsync();
+
+        await PostCycleAsync(true, 0, new FaceModel { Name = "", UserId = "", Image = Image, Temperature = 36.6 });
+
+        await using (var db = AppFixture.NewDbContext())
+            Assert.Equal(before + 1, await db.UnIdentifiedUser.CountAsync());
+        Assert.Contains(screen.Starts, s => !s.GetProperty("recognized").GetBoolean());
+        Assert.Equal(0, Assert.Single(screen.Results).GetProperty("value").GetDouble());
+    }
+
+    [Fact]
+    public async Task SecondFaceOrTooEarlyPassStoresNoEvent()
+    {
+        var first = await AddUserAsync("cycle-two-faces-1");
+        var second = await AddUserAsync("cycle-two-faces-2");
+        await PostCycleAsync(true, 0, Face(first), Face(second));
+
+        var early = await AddUserAsync("cycle-too-early");
+        await using (var db = AppFixture.NewDbContext())
+        {
+            await db.Users.Where(u => u.Id == early.Id).ExecuteUpdateAsync(u => u.SetProperty(x => x.LastPassTime, DateTime.UtcNow));
+        }
+        await SaveSettingsAsync(s => s.UserTimeout = 60000);
+        try
+        {
+            await PostCycleAsync(true, 0, Face(early));
+        }
+        finally
+        {
+            await SaveSettingsAsync(s => s.UserTimeout = 0);
+        }
+
+        await Task.Delay(1500);
+        await using var check = AppFixture.NewDbContext();
+        Assert.False(await check.HistoryEvents.AnyAsync(e => e.UserId == first.Id || e.UserId == second.Id || e.UserId == early.Id));
+    }
+
+    [Fact]
+    public async Task AnonymousModeStoresEveryPassUnderOneAnonymousUser()
+    {
+        await SaveSettingsAsync(s => s.AnonymousMode = true);
+        try
+        {
+            await PostCycleAsync(true, 0, new FaceModel { Name = "", UserId = "", Image = Image });
+            await PostCycleAsync(true, 0, new FaceModel { Name = "", UserId = "", Image = Image });
+        }
+        finally
+        {
+            await SaveSettingsAsync(s => s.AnonymousMode = false);
+        }
+
+        await using var db = AppFixture.NewDbContext();
+        var anonymous = await db.Users.SingleAsync(u => u.Name == "Аноним Аноним Аноним");
+        Assert.Equal(2, (await EventsOfAsync(anonymous.Id, 2)).Count);
+    }
+
+    [Fact]
+    public async Task RoleOrExtraPropertyOnTheTurnstileListPassesWithoutATest()
+    {
+        var byRole = await AddUserAsync("cycle-role", role: "КАПИТАН");
+        var byProperty = await AddUserAsync("cycle-property", extraProperty1: "Охрана");
+        await SaveSettingsAsync(s => { s.OpenTurniketForRoles = ["КАПИТАН"]; s.OpenTurniketForExtraProperty1 = ["Охрана"]; });
+        var startsBefore = AlcotesterStandin.Commands.Count(c => c.Contains("startTest"));
+        try
+        {
+            await PostCycleAsync(false, 0, Face(byRole));
+            await PostCycleAsync(false, 0, Face(byProperty));
+        }
+        finally
+        {
+            await SaveSettingsAsync(s => { s.OpenTurniketForRoles = []; s.OpenTurniketForExtraProperty1 = []; });
+        }
+
+        Assert.Equal(EventStatus.accepted, Assert.Single(await EventsOfAsync(byRole.Id)).Status);
+        Assert.Equal(EventStatus.accepted, Assert.Single(await EventsOfAsync(byProperty.Id)).Status);
+        Assert.Equal(startsBefore, AlcotesterStandin.Commands.Count(c => c.Contains("startTest")));
+    }
+
+    [Fact]
+    public async Task NoReadingIsStoredAsErrorWhenUncompletedTestsAreKept()
+    {
+        var user = await AddUserAsync("cycle-no-reading");
+        await SaveSettingsAsync(s => { s.AlcotesterAddress = "http://127.0.0.1:9/cmd"; s.TimeOut = 1000; s.SyncNoneCompleted = true; });
+        try
+        {
+            await PostCycleAsync(false, 0, Face(user));
+        }
+        finally
+        {
+            await SaveSettingsAsync(s => { s.AlcotesterAddress = $"http://127.0.0.1:{StandinHost.Alcotester}/cmd"; s.TimeOut = 10000; s.SyncNoneCompleted = false; });
+        }
+
+        var passEvent = Assert.Single(await EventsOfAsync(user.Id));
+        Assert.Equal(EventStatus.error, passEvent.Status);
+    }
+
+    [Fact]
+    public async Task SecondRequestWhileACycleRunsIsAnswered429()
+    {
+        var user = await AddUserAsync("cycle-busy");
+        var running = PostCycleAsync(true, 0, Face(user));
+        await Task.Delay(300);
+        Assert.Equal((HttpStatusCode)429, (await PostCycleAsync(true, 0, Face(user))).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await running).StatusCode);
+    }
+
+    [Theory]
+    [InlineData("", "00000000-0000-0000-0000-000000000001", EventStatus.accepted)]
+    [InlineData("?alcohol=0.3", "00000000-0000-0000-0000-000000000001", EventStatus.declined)]
+    [InlineData("?differentUser=true", "00000000-0000-0000-0000-000000000002", EventStatus.accepted)]
+    [InlineData("?requestToAlco=true", "00000000-0000-0000-0000-000000000001", EventStatus.accepted)]
+    public async Task TriggerTestRunsAScriptedCycleThroughTheApp(string query, string userId, EventStatus status)
+    {
+        int before;
+        await using (var db = AppFixture.NewDbContext())
+            before = await db.HistoryEvents.CountAsync(e => e.UserId == userId);
+
+        var answer = await AppFixture.NewClient().GetStringAsync("/api/User/TriggerTest" + query);
+
+        Assert.Contains("executed successfully", answer);
+        var events = await EventsOfAsync(userId, before + 1);
+        Assert.Equal(status, events.OrderBy(e => e.Id).Last().Status);
+    }
+
+    [Fact]
+    public async Task TriggerTestWithSeveralFacesOrAnUnknownFaceStoresNoEvent()
+    {
+        int before;
+        await using (var db = AppFixture.NewDbContext())
+            before = await db.HistoryEvents.CountAsync();
+
+        await AppFixture.NewClient().GetStringAsync("/api/User/TriggerTest?multipleUsers=true");
+        await AppFixture.NewClient().GetStringAsync("/api/User/TriggerTest?isAnonym=true");
+
+        await Task.Delay(1000);
+        await using var check = AppFixture.NewDbContext();
+        Assert.Equal(before, await check.HistoryEvents.CountAsync());
+        Assert.True(await check.UnIdentifiedUser.AnyAsync());
+    }
+
+    [Fact]
+    public async Task LoopEndpointsAndHubMethodsReachEveryScreen()
+    {
+        await using var screen = await LoopListener.ConnectAsync();
+        await using var caller = await LoopListener.ConnectAsync();
+        var client = AppFixture.NewClient();
+
+        // LoopController reads the body with the member names as written.
+        var asWritten = new JsonSerializerOptions();
+        (await client.PostAsJsonAsync("/api/Loop/StartLoop", new { Recognized = true, Name = "Сидоров", Image = "AAAA", Temperature = 36.6 }, asWritten)).EnsureSuccessStatusCode();
+        (await client.PostAsJsonAsync("/api/Loop/EndLoop", new { Success = true, AccessAllow = true, Value = 0.1 }, asWritten)).EnsureSuccessStatusCode();
+        await caller.Connection.InvokeAsync("StartLoop", new FaceModel { Name = "Через хаб" });
+        await caller.Connection.InvokeAsync("EndLoop", new { success = true, accessAllow = false, value = 0.4 });
+
+        await StartupTests.WaitForAsync(() => Task.FromResult(screen.Ends.Count), n => n >= 2);
+        Assert.Equal(["Сидоров", "Через хаб"], screen.Starts.Select(s => s.GetProperty("name").GetString()));
+        Assert.Equal([0.1, 0.4], screen.Ends.Select(e => e.GetProperty("value").GetDouble()));
+        Assert.Equal(2, caller.Starts.Count);
+    }
+}

@@ -4,7 +4,7 @@
 # stand-ins, so nothing calls the LAN addresses the seeded row names.
 set -euo pipefail
 cd "$(dirname "$0")/.."
-bash stubs/postgres.sh
+bash stubs/setup.sh
 export ConnectionStrings__AcloDB="Server=localhost;UserId=postgres;Password=postgres;Port=5432;Database=AcloDB;"
 export ConnectionStrings__Users="Server=localhost;UserId=postgres;Password=postgres;Port=5432;Database=Users;"
 export ASPNETCORE_ENVIRONMENT=Development AppSettings__LogsFolder="$HOME/logs/"
@@ -16,6 +16,8 @@ PGPASSWORD=postgres psql -q -h localhost -U postgres -d AcloDB \
 UPDATE "AppSettings" SET "AlcotesterAddress" = :'alcotester', "TabletAddress" = :'tablet', "SyncServerAddress" = :'sync';
 SQL
 dotnet stubs/Standins/bin/Debug/net10.0/Standins.dll --Alcotester:Reading="${ALCO_READING:-0}" &
+# Turnstile: a pseudo-terminal at a port name TurniketAction looks for, showing the bytes written.
+socat -u PTY,link=/dev/ttyUSB0,raw,echo=0 STDOUT | stdbuf -o0 od -An -tx1 -w4 -v | sed -u 's/^/[turnstile]/' &
 trap 'kill $(jobs -p) 2>/dev/null' EXIT
 # EmulationService posts to port 8080 inside a container and to port 80 elsewhere.
 port=80

@@ -5,16 +5,19 @@ namespace Standins;
 /// </summary>
 public static class StandinHost
 {
-    public const int Loki = 3100, Alcotester = 5101, Terminal = 5102, SyncServer = 5103;
+    public const int Loki = 3100, Alcotester = 5101, Terminal = 5102, SyncServer = 5103, Telegram = 5104, Camera = 5106, Tcp = 5050;
 
     public static WebApplication Create(params string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
-        builder.WebHost.UseUrls(new[] { Loki, Alcotester }.Select(port => $"http://127.0.0.1:{port}").ToArray());
+        builder.WebHost.UseUrls(new[] { Loki, Alcotester, Telegram, Camera }.Select(port => $"http://127.0.0.1:{port}").ToArray());
+        builder.Services.AddHostedService(_ => new TcpReceiverStandin(Tcp));
         var app = builder.Build();
         LokiStandin.Map(app.MapGroup("").RequireHost($"*:{Loki}"));
         AlcotesterStandin.Map(app.MapGroup("").RequireHost($"*:{Alcotester}"), app.Configuration);
+        TelegramStandin.Map(app.MapGroup("").RequireHost($"*:{Telegram}"));
+        CameraStandin.Map(app.MapGroup("").RequireHost($"*:{Camera}"));
         return app;
     }
 

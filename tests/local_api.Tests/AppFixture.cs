@@ -39,6 +39,14 @@ public sealed class AppFixture : WebApplicationFactory<Program>, IAsyncLifetime
         StartServer();
     }
 
+    /// <summary>
+    /// TCP notifications go to a port where nothing listens unless a test listens there.
+    /// </summary>
+    public const int TcpPort = 5059;
+
+    protected override void ConfigureWebHost(Microsoft.AspNetCore.Hosting.IWebHostBuilder builder) =>
+        builder.UseSetting("TcpNotification:Port", TcpPort.ToString());
+
     public static ApplicationDbContext NewDbContext() =>
         new(new DbContextOptionsBuilder<ApplicationDbContext>().UseNpgsql(AcloDb).Options);
 

@@ -156,7 +156,7 @@ public class CycleTests(AppFixture app)
         }
 
         await using var db = AppFixture.NewDbContext();
-        var anonymous = await db.Users.SingleAsync(u => u.Name == "Аноним Аноним Аноним");
+        var anonymous = await db.Users.SingleAsync(u => u.Name == "Аноним Аноним Аноним" && u.Status != UserStatus.Removed);
         Assert.Equal(2, (await EventsOfAsync(anonymous.Id, 2)).Count);
     }
 

@@ -11,12 +11,13 @@ public static class StandinHost
     {
         var builder = WebApplication.CreateBuilder(args);
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
-        builder.WebHost.UseUrls(new[] { Loki, Alcotester, Terminal, Telegram, Camera }.Select(port => $"http://127.0.0.1:{port}").ToArray());
+        builder.WebHost.UseUrls(new[] { Loki, Alcotester, Terminal, SyncServer, Telegram, Camera }.Select(port => $"http://127.0.0.1:{port}").ToArray());
         builder.Services.AddHostedService(_ => new TcpReceiverStandin(Tcp));
         var app = builder.Build();
         LokiStandin.Map(app.MapGroup("").RequireHost($"*:{Loki}"));
         AlcotesterStandin.Map(app.MapGroup("").RequireHost($"*:{Alcotester}"), app.Configuration);
         TerminalStandin.Map(app.MapGroup("").RequireHost($"*:{Terminal}"));
+        SyncServerStandin.Map(app.MapGroup("").RequireHost($"*:{SyncServer}"));
         TelegramStandin.Map(app.MapGroup("").RequireHost($"*:{Telegram}"));
         CameraStandin.Map(app.MapGroup("").RequireHost($"*:{Camera}"));
         return app;

@@ -5,7 +5,7 @@ namespace Standins;
 /// </summary>
 public static class StandinHost
 {
-    public const int Loki = 3100, Alcotester = 5101, Terminal = 5102, SyncServer = 5103, Telegram = 5104, Camera = 5106, Tcp = 5050;
+    public const int Loki = 3100, Alcotester = 5101, Terminal = 5102, SyncServer = 5103, Telegram = 5104, Camera = 5106, Tcp = 5050, Smtp = 2525;
 
     public static WebApplication Create(params string[] args)
     {
@@ -13,6 +13,9 @@ public static class StandinHost
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         builder.WebHost.UseUrls(new[] { Loki, Alcotester, Terminal, SyncServer, Telegram, Camera }.Select(port => $"http://127.0.0.1:{port}").ToArray());
         builder.Services.AddHostedService(_ => new TcpReceiverStandin(Tcp));
+        builder.Services.AddHostedService(_ => new SmtpStandin(Smtp,
+            builder.Configuration["Smtp:Certificate"] ?? "/usr/local/share/ca-certificates/standin-smtp.crt",
+            builder.Configuration["Smtp:Key"] ?? "/etc/ssl/private/standin-smtp.key"));
         var app = builder.Build();
         LokiStandin.Map(app.MapGroup("").RequireHost($"*:{Loki}"));
         AlcotesterStandin.Map(app.MapGroup("").RequireHost($"*:{Alcotester}"), app.Configuration);

@@ -8,6 +8,7 @@ bash stubs/setup.sh
 export ConnectionStrings__AcloDB="Server=localhost;UserId=postgres;Password=postgres;Port=5432;Database=AcloDB;"
 export ConnectionStrings__Users="Server=localhost;UserId=postgres;Password=postgres;Port=5432;Database=Users;"
 export ASPNETCORE_ENVIRONMENT=Development AppSettings__LogsFolder="$HOME/logs/"
+export OPEN_NAT_GATEWAY_URL="http://127.0.0.1:5105/upnp/control/WANIPConn1"
 dotnet build Backend.sln -v q -nologo -clp:ErrorsOnly
 dotnet tool restore >/dev/null
 (cd 002_localapi && dotnet ef database update --no-build --context ApplicationDbContext >/dev/null)

@@ -5,13 +5,13 @@ namespace Standins;
 /// </summary>
 public static class StandinHost
 {
-    public const int Loki = 3100, Alcotester = 5101, Terminal = 5102, SyncServer = 5103, Telegram = 5104, Camera = 5106, Tcp = 5050, Smtp = 2525;
+    public const int Loki = 3100, Alcotester = 5101, Terminal = 5102, SyncServer = 5103, Telegram = 5104, Router = 5105, Camera = 5106, Tcp = 5050, Smtp = 2525;
 
     public static WebApplication Create(params string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
-        builder.WebHost.UseUrls(new[] { Loki, Alcotester, Terminal, SyncServer, Telegram, Camera }.Select(port => $"http://127.0.0.1:{port}").ToArray());
+        builder.WebHost.UseUrls(new[] { Loki, Alcotester, Terminal, SyncServer, Telegram, Router, Camera }.Select(port => $"http://127.0.0.1:{port}").ToArray());
         builder.Services.AddHostedService(_ => new TcpReceiverStandin(Tcp));
         builder.Services.AddHostedService(_ => new SmtpStandin(Smtp,
             builder.Configuration["Smtp:Certificate"] ?? "/usr/local/share/ca-certificates/standin-smtp.crt",
@@ -22,6 +22,7 @@ public static class StandinHost
         TerminalStandin.Map(app.MapGroup("").RequireHost($"*:{Terminal}"));
         SyncServerStandin.Map(app.MapGroup("").RequireHost($"*:{SyncServer}"));
         TelegramStandin.Map(app.MapGroup("").RequireHost($"*:{Telegram}"));
+        RouterStandin.Map(app.MapGroup("").RequireHost($"*:{Router}"), app.Configuration);
         CameraStandin.Map(app.MapGroup("").RequireHost($"*:{Camera}"));
         return app;
     }

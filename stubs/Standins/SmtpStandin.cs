@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
@@ -13,31 +12,13 @@ namespace Standins;
 /// this machine, AUTH LOGIN or PLAIN, MAIL, RCPT, DATA. It keeps each mail and saves its attachments
 /// under the temp folder.
 /// </summary>
-public class SmtpStandin(int port, string certificatePath, string keyPath) : BackgroundService
+public class SmtpStandin(int port, string certificatePath, string keyPath) : TcpStandin(port)
 {
     public record Mail(string From, string[] To, string Raw, List<(string Name, byte[] Content)> Attachments);
 
     public static readonly ConcurrentQueue<Mail> Mails = new();
 
-    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
-    {
-        var listener = new TcpListener(IPAddress.Loopback, port);
-        listener.Start();
-        try
-        {
-            while (!stoppingToken.IsCancellationRequested)
-                _ = ServeAsync(await listener.AcceptTcpClientAsync(stoppingToken));
-        }
-        catch (OperationCanceledException)
-        {
-        }
-        finally
-        {
-            listener.Stop();
-        }
-    }
-
-    private async Task ServeAsync(TcpClient client)
+    protected override async Task ServeAsync(TcpClient client, CancellationToken token)
     {
         using var _ = client;
         Stream stream = client.GetStream();

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Net;
 using System.Net.Sockets;
 
 namespace Standins;
@@ -7,29 +6,11 @@ namespace Standins;
 /// <summary>
 /// Stand-in for the TCP notification receiver: prints and keeps every line sent to it.
 /// </summary>
-public class TcpReceiverStandin(int port) : BackgroundService
+public class TcpReceiverStandin(int port) : TcpStandin(port)
 {
     public static readonly ConcurrentQueue<string> Lines = new();
 
-    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
-    {
-        var listener = new TcpListener(IPAddress.Loopback, port);
-        listener.Start();
-        try
-        {
-            while (!stoppingToken.IsCancellationRequested)
-                _ = ReadLinesAsync(await listener.AcceptTcpClientAsync(stoppingToken), stoppingToken);
-        }
-        catch (OperationCanceledException)
-        {
-        }
-        finally
-        {
-            listener.Stop();
-        }
-    }
-
-    private static async Task ReadLinesAsync(TcpClient client, CancellationToken token)
+    protected override async Task ServeAsync(TcpClient client, CancellationToken token)
     {
         using var _ = client;
         using var reader = new StreamReader(client.GetStream());

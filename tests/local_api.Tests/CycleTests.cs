@@ -30,6 +30,15 @@ public class CycleTests(AppFixture app)
         return user;
     }
 
+    public static async Task<HistoryEvent> AddEventAsync(string userId, DateTime? time = null, double alcohol = 0, EventStatus status = EventStatus.accepted)
+    {
+        await using var db = AppFixture.NewDbContext();
+        var passEvent = new HistoryEvent { UserId = userId, Temperature = "36.6", Alcohol = alcohol, Status = status, DateTime = time ?? DateTime.UtcNow };
+        db.HistoryEvents.Add(passEvent);
+        await db.SaveChangesAsync();
+        return passEvent;
+    }
+
     public static Task<HttpResponseMessage> PostCycleAsync(bool isTest, double alcohol, params FaceModel[] faces) =>
         AppFixture.NewClient().PostAsJsonAsync($"/api/Home/CycleStart?alcohol={alcohol.ToString(System.Globalization.CultureInfo.InvariantCulture)}",
             new TabletEventModel { faces = faces, isTest = isTest });

@@ -15,15 +15,6 @@ namespace local_api.Tests;
 [Collection("app")]
 public class ReportTests(AppFixture app)
 {
-    private static async Task<HistoryEvent> AddEventAsync(string userId, DateTime time, double alcohol = 0, EventStatus status = EventStatus.accepted)
-    {
-        await using var db = AppFixture.NewDbContext();
-        var passEvent = new HistoryEvent { UserId = userId, Temperature = "36.6", Alcohol = alcohol, Status = status, DateTime = time, Synchronized = true };
-        db.HistoryEvents.Add(passEvent);
-        await db.SaveChangesAsync();
-        return passEvent;
-    }
-
     /// <summary>
     /// The report rows of one user: RecordId, CardId, Name, Role, Temperature, Alcohol, DateTime, Status.
     /// </summary>
@@ -42,9 +33,9 @@ public class ReportTests(AppFixture app)
     {
         var user = await CycleTests.AddUserAsync("report-json");
         var removed = await CycleTests.AddUserAsync("report-json-removed");
-        var first = await AddEventAsync(user.Id, new DateTime(2020, 5, 1, 8, 0, 0, DateTimeKind.Utc));
-        var second = await AddEventAsync(user.Id, new DateTime(2020, 5, 1, 17, 0, 0, DateTimeKind.Utc), 0.3, EventStatus.declined);
-        await AddEventAsync(removed.Id, new DateTime(2020, 5, 1, 9, 0, 0, DateTimeKind.Utc));
+        var first = await CycleTests.AddEventAsync(user.Id, new DateTime(2020, 5, 1, 8, 0, 0, DateTimeKind.Utc));
+        var second = await CycleTests.AddEventAsync(user.Id, new DateTime(2020, 5, 1, 17, 0, 0, DateTimeKind.Utc), 0.3, EventStatus.declined);
+        await CycleTests.AddEventAsync(removed.Id, new DateTime(2020, 5, 1, 9, 0, 0, DateTimeKind.Utc));
         await using (var db = AppFixture.NewDbContext())
             await db.Users.Where(u => u.Id == removed.Id).ExecuteUpdateAsync(u => u.SetProperty(x => x.Status, UserStatus.Removed));
         using var admin = await AppFixture.LoginAsync();
@@ -68,9 +59,9 @@ public class ReportTests(AppFixture app)
     public async Task XlsxReportHoldsTodaysEventsAndIsDownloadedMailedAndSentOverTcp()
     {
         var user = await CycleTests.AddUserAsync("report-xlsx");
-        var accepted = await AddEventAsync(user.Id, DateTime.UtcNow);
-        var declined = await AddEventAsync(user.Id, DateTime.UtcNow, 0.45, EventStatus.declined);
-        await AddEventAsync(user.Id, DateTime.UtcNow.AddDays(-2));
+        var accepted = await CycleTests.AddEventAsync(user.Id, DateTime.UtcNow);
+        var declined = await CycleTests.AddEventAsync(user.Id, DateTime.UtcNow, 0.45, EventStatus.declined);
+        await CycleTests.AddEventAsync(user.Id, DateTime.UtcNow.AddDays(-2));
         using var admin = await AppFixture.LoginAsync();
         var period = new { Start = DateTime.Today, End = DateTime.Today.AddDays(1) };
 
@@ -132,7 +123,7 @@ public class ReportTests(AppFixture app)
     public async Task ReportDownloadsComplexNameAndReportDetailsAreServed()
     {
         var user = await CycleTests.AddUserAsync("report-download");
-        await AddEventAsync(user.Id, DateTime.UtcNow);
+        await CycleTests.AddEventAsync(user.Id, DateTime.UtcNow);
         var client = AppFixture.NewClient();
 
         Assert.Single(RowsOf(await client.GetByteArrayAsync("/api/Notifications/GetXslxReport"), user.Id));
@@ -153,7 +144,7 @@ public class ReportTests(AppFixture app)
         var today = DateTime.UtcNow.Date;
         foreach (var time in new[] { today.AddDays(-2).AddHours(8), today.AddDays(-2).AddHours(12), today.AddDays(-2).AddHours(17),
                      today.AddDays(-1).AddHours(9), today.AddDays(-1).AddHours(12.5), today.AddHours(1), today.AddHours(10) })
-            await AddEventAsync(user.Id, time);
+            await CycleTests.AddEventAsync(user.Id, time);
         var client = AppFixture.NewClient();
 
         async Task<double> HoursAsync(string query) =>

@@ -33,15 +33,6 @@ public class SyncTests(AppFixture app)
         }
     }
 
-    private static async Task<HistoryEvent> AddEventAsync(string userId)
-    {
-        await using var db = AppFixture.NewDbContext();
-        var passEvent = new HistoryEvent { UserId = userId, Temperature = "36.6", Alcohol = 0, DateTime = DateTime.UtcNow };
-        db.HistoryEvents.Add(passEvent);
-        await db.SaveChangesAsync();
-        return passEvent;
-    }
-
     private static async Task<HistoryVideo> AddVideoAsync(int eventId, bool fileExists = true)
     {
         var path = Path.Combine(Path.GetTempPath(), $"sync-video-{Guid.NewGuid():N}.mp4");
@@ -71,7 +62,7 @@ public class SyncTests(AppFixture app)
     public async Task ForcedSyncSendsUsersAndEventsAndPullsTheServerUsers()
     {
         var local = await CycleTests.AddUserAsync("sync-local");
-        var passEvent = await AddEventAsync(local.Id);
+        var passEvent = await CycleTests.AddEventAsync(local.Id);
         var serverId = Guid.NewGuid().ToString();
         SyncServerStandin.AddUser(serverId, "Серверный Савва Саввич", DateTime.UtcNow);
 
@@ -136,8 +127,8 @@ public class SyncTests(AppFixture app)
     public async Task VideosFollowTheirEventsAndAVideoWithoutItsFileIsRemoved()
     {
         var user = await CycleTests.AddUserAsync("sync-videos");
-        var video = await AddVideoAsync((await AddEventAsync(user.Id)).Id);
-        var lost = await AddVideoAsync((await AddEventAsync(user.Id)).Id, fileExists: false);
+        var video = await AddVideoAsync((await CycleTests.AddEventAsync(user.Id)).Id);
+        var lost = await AddVideoAsync((await CycleTests.AddEventAsync(user.Id)).Id, fileExists: false);
 
         await WithSyncAsync(async () =>
         {
@@ -156,7 +147,7 @@ public class SyncTests(AppFixture app)
     public async Task NewSyncSendsEachEventWithItsVideo()
     {
         var user = await CycleTests.AddUserAsync("sync-new");
-        var passEvent = await AddEventAsync(user.Id);
+        var passEvent = await CycleTests.AddEventAsync(user.Id);
         var video = await AddVideoAsync(passEvent.Id);
 
         await WithSyncAsync(async () =>
@@ -176,7 +167,7 @@ public class SyncTests(AppFixture app)
     public async Task SyncAllSettingsSendEverythingAgain()
     {
         var user = await CycleTests.AddUserAsync("sync-all");
-        var passEvent = await AddEventAsync(user.Id);
+        var passEvent = await CycleTests.AddEventAsync(user.Id);
         await using (var db = AppFixture.NewDbContext())
         {
             await db.Users.Where(u => u.Id == user.Id).ExecuteUpdateAsync(u => u.SetProperty(x => x.Synchronized, true));

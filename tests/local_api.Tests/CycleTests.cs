@@ -82,8 +82,8 @@ public class CycleTests(AppFixture app)
         var passEvent = Assert.Single(await EventsOfAsync(user.Id));
         Assert.Equal(EventStatus.declined, passEvent.Status);
         Assert.Equal(0.25, passEvent.Alcohol);
+        var end = Assert.Single(await StartupTests.WaitForAsync(() => Task.FromResult(screen.Results.ToList()), r => r.Count > 0));
         Assert.Contains(screen.Starts, s => s.GetProperty("name").GetString() == user.Name);
-        var end = Assert.Single(screen.Results);
         Assert.Equal(0.25, end.GetProperty("value").GetDouble());
         Assert.False(end.GetProperty("accessAllow").GetBoolean());
         // Stopped, then polled until the cleaning is over.
@@ -119,8 +119,9 @@ public class CycleTests(AppFixture app)
 
         await using (var db = AppFixture.NewDbContext())
             Assert.Equal(before + 1, await db.UnIdentifiedUser.CountAsync());
+        var end = await StartupTests.WaitForAsync(() => Task.FromResult(screen.Results.ToList()), r => r.Count > 0);
         Assert.Contains(screen.Starts, s => !s.GetProperty("recognized").GetBoolean());
-        Assert.Equal(0, Assert.Single(screen.Results).GetProperty("value").GetDouble());
+        Assert.Equal(0, Assert.Single(end).GetProperty("value").GetDouble());
     }
 
     [Fact]
@@ -267,7 +268,7 @@ public class CycleTests(AppFixture app)
         await caller.Connection.InvokeAsync("StartLoop", new FaceModel { Name = "Через хаб" });
         await caller.Connection.InvokeAsync("EndLoop", new { success = true, accessAllow = false, value = 0.4 });
 
-        await StartupTests.WaitForAsync(() => Task.FromResult(screen.Ends.Count), n => n >= 2);
+        await StartupTests.WaitForAsync(() => Task.FromResult(screen.Ends.Count + caller.Ends.Count), n => n >= 4);
         Assert.Equal(["Сидоров", "Через хаб"], screen.Starts.Select(s => s.GetProperty("name").GetString()));
         Assert.Equal([0.1, 0.4], screen.Ends.Select(e => e.GetProperty("value").GetDouble()));
         Assert.Equal(2, caller.Starts.Count);

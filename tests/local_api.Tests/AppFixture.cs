@@ -64,6 +64,7 @@ public sealed class AppFixture : WebApplicationFactory<Program>, IAsyncLifetime
     async Task IAsyncLifetime.DisposeAsync()
     {
         await base.DisposeAsync();
+        await Standins.StopAsync();
         await Standins.DisposeAsync();
     }
 }

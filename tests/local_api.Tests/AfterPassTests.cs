@@ -10,7 +10,7 @@ namespace local_api.Tests;
 /// After a pass: TCP notification, video, Telegram, turnstile (job C, its second half).
 /// </summary>
 [Collection("app")]
-public class AfterPassTests(AppFixture app)
+public class AfterPassTests
 {
     [Fact]
     public async Task StoredEventIsSentAsATcpLine()
@@ -19,8 +19,8 @@ public class AfterPassTests(AppFixture app)
         listener.Start();
         try
         {
-            var user = await CycleTests.AddUserAsync("after-pass-tcp");
-            await CycleTests.PostCycleAsync(true, 0.05, CycleTests.Face(user));
+            var user = await AppFixture.AddUserAsync("after-pass-tcp");
+            await AppFixture.PostCycleAsync(true, 0.05, AppFixture.Face(user));
 
             using var peer = await listener.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(10));
             var reader = new StreamReader(peer.GetStream());
@@ -40,20 +40,20 @@ public class AfterPassTests(AppFixture app)
     [Fact]
     public async Task VideoIsLinkedAndSentToTelegramWhileNoTcpReceiverListens()
     {
-        var user = await CycleTests.AddUserAsync("after-pass-video");
-        await CycleTests.SaveSettingsAsync(s => s.EnableTelegram = true);
+        var user = await AppFixture.AddUserAsync("after-pass-video");
+        await AppFixture.SaveSettingsAsync(s => s.EnableTelegram = true);
         try
         {
-            await CycleTests.PostCycleAsync(true, 0.0, CycleTests.Face(user));
+            await AppFixture.PostCycleAsync(true, 0.0, AppFixture.Face(user));
         }
         finally
         {
-            await CycleTests.SaveSettingsAsync(s => s.EnableTelegram = false);
+            await AppFixture.SaveSettingsAsync(s => s.EnableTelegram = false);
         }
-        var passEvent = Assert.Single(await CycleTests.EventsOfAsync(user.Id));
+        var passEvent = Assert.Single(await AppFixture.EventsOfAsync(user.Id));
 
         // HomeController looks for the recording 30 s after the pass.
-        var video = await StartupTests.WaitForAsync(async () =>
+        var video = await AppFixture.WaitForAsync(async () =>
         {
             await using var db = AppFixture.NewDbContext();
             return await db.HistoryVideos.SingleOrDefaultAsync(v => v.HistoryEventId == passEvent.Id);
@@ -61,7 +61,7 @@ public class AfterPassTests(AppFixture app)
         Assert.NotNull(video);
         Assert.True(new FileInfo(video.FilePath).Length > 0);
 
-        var notification = await StartupTests.WaitForAsync(
+        var notification = await AppFixture.WaitForAsync(
             () => Task.FromResult(TelegramStandin.Received.FirstOrDefault(n => n.Event.GetProperty("IdCard").GetString() == user.Id)),
             n => n is not null);
         Assert.NotNull(notification);
@@ -79,21 +79,21 @@ public class AfterPassTests(AppFixture app)
     {
         var written = Path.GetTempFileName();
         using var turnstile = Process.Start("socat", $"-u PTY,link=/dev/ttyUSB7,raw,echo=0 OPEN:{written},append");
-        await StartupTests.WaitForAsync(() => Task.FromResult(File.Exists("/dev/ttyUSB7")), exists => exists);
-        await CycleTests.SaveSettingsAsync(s => { s.EnableTurniket = true; s.AlcoMaxValueToOpenTurniket = 0; });
+        await AppFixture.WaitForAsync(() => Task.FromResult(File.Exists("/dev/ttyUSB7")), exists => exists);
+        await AppFixture.SaveSettingsAsync(s => { s.EnableTurniket = true; s.AlcoMaxValueToOpenTurniket = 0; });
         try
         {
-            await CycleTests.PostCycleAsync(true, 0.0, CycleTests.Face(await CycleTests.AddUserAsync("turnstile-sober")));
-            var bytes = await StartupTests.WaitForAsync(() => File.ReadAllBytesAsync(written), b => b.Length >= 8);
+            await AppFixture.PostCycleAsync(true, 0.0, AppFixture.Face(await AppFixture.AddUserAsync("turnstile-sober")));
+            var bytes = await AppFixture.WaitForAsync(() => File.ReadAllBytesAsync(written), b => b.Length >= 8);
             Assert.Equal(new byte[] { 0xA0, 0x01, 0x01, 0xA2, 0xA0, 0x01, 0x00, 0xA1 }, bytes);
 
-            await CycleTests.PostCycleAsync(true, 0.2, CycleTests.Face(await CycleTests.AddUserAsync("turnstile-drunk")));
+            await AppFixture.PostCycleAsync(true, 0.2, AppFixture.Face(await AppFixture.AddUserAsync("turnstile-drunk")));
             await Task.Delay(4500);
             Assert.Equal(8, (await File.ReadAllBytesAsync(written)).Length);
         }
         finally
         {
-            await CycleTests.SaveSettingsAsync(s => s.EnableTurniket = false);
+            await AppFixture.SaveSettingsAsync(s => s.EnableTurniket = false);
             turnstile.Kill();
         }
     }

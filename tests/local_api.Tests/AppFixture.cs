@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Http.Json;
 using local_api.Data.Database;
+using local_api.Models.Database;
+using local_api.Models.Tablet;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
@@ -59,6 +61,67 @@ public sealed class AppFixture : WebApplicationFactory<Program>, IAsyncLifetime
         var response = await client.PostAsJsonAsync("/api/Auth/Login", new { UserName = userName, Password = password });
         response.EnsureSuccessStatusCode();
         return client;
+    }
+
+    public const string Image = "data:image/jpeg;base64,/9j/4AAQSkZJRg==";
+
+    public static async Task<User> AddUserAsync(string id, string role = "Матрос", string extraProperty1 = "")
+    {
+        var user = new User
+        {
+            Id = id, Name = $"Тестов {id} Тестович", Sex = "male", IdTerminal = "", Role = role,
+            ExtraProperty1 = extraProperty1, ChangeTime = DateTime.UtcNow
+        };
+        await using var db = AppFixture.NewDbContext();
+        db.Users.Add(user);
+        await db.SaveChangesAsync();
+        return user;
+    }
+
+    public static async Task<HistoryEvent> AddEventAsync(string userId, DateTime? time = null, double alcohol = 0, EventStatus status = EventStatus.accepted)
+    {
+        await using var db = AppFixture.NewDbContext();
+        var passEvent = new HistoryEvent { UserId = userId, Temperature = "36.6", Alcohol = alcohol, Status = status, DateTime = time ?? DateTime.UtcNow };
+        db.HistoryEvents.Add(passEvent);
+        await db.SaveChangesAsync();
+        return passEvent;
+    }
+
+    public static Task<HttpResponseMessage> PostCycleAsync(bool isTest, double alcohol, params FaceModel[] faces) =>
+        AppFixture.NewClient().PostAsJsonAsync($"/api/Home/CycleStart?alcohol={alcohol.ToString(System.Globalization.CultureInfo.InvariantCulture)}",
+            new TabletEventModel { faces = faces, isTest = isTest });
+
+    public static FaceModel Face(User user) =>
+        new() { Recognized = true, Name = user.Name, UserId = user.Id, Image = Image, Temperature = 36.6, PersonId = "" };
+
+    public static async Task<List<HistoryEvent>> EventsOfAsync(string userId, int atLeast = 1) =>
+        await AppFixture.WaitForAsync(async () =>
+        {
+            await using var db = AppFixture.NewDbContext();
+            return await db.HistoryEvents.Where(e => e.UserId == userId).ToListAsync();
+        }, events => events.Count >= atLeast);
+
+    /// <summary>
+    /// Saves the settings through the API as an Admin does, so CycleStart works with them.
+    /// </summary>
+    public static async Task SaveSettingsAsync(Action<Settings> change)
+    {
+        using var admin = await AppFixture.LoginAsync();
+        var settings = (await admin.GetFromJsonAsync<Settings>("/api/Home/GetSettings"))!;
+        change(settings);
+        (await admin.PostAsJsonAsync("/api/Home/SaveSettings", settings)).EnsureSuccessStatusCode();
+    }
+
+    public static async Task<T> WaitForAsync<T>(Func<Task<T>> read, Func<T, bool> done, TimeSpan? timeout = null)
+    {
+        var until = DateTime.UtcNow + (timeout ?? TimeSpan.FromSeconds(10));
+        while (true)
+        {
+            var value = await read();
+            if (done(value) || DateTime.UtcNow > until)
+                return value;
+            await Task.Delay(200);
+        }
     }
 
     async Task IAsyncLifetime.DisposeAsync()

@@ -7,63 +7,16 @@ using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.EntityFrameworkCore;
 using Standins;
 
+using static local_api.Tests.AppFixture;
+
 namespace local_api.Tests;
 
 /// <summary>
 /// The test cycle: CycleStart, TriggerTest and the loop screens (jobs C, F, I).
 /// </summary>
 [Collection("app")]
-public class CycleTests(AppFixture app)
+public class CycleTests
 {
-    private const string Image = "data:image/jpeg;base64,/9j/4AAQSkZJRg==";
-
-    public static async Task<User> AddUserAsync(string id, string role = "Матрос", string extraProperty1 = "")
-    {
-        var user = new User
-        {
-            Id = id, Name = $"Тестов {id} Тестович", Sex = "male", IdTerminal = "", Role = role,
-            ExtraProperty1 = extraProperty1, ChangeTime = DateTime.UtcNow
-        };
-        await using var db = AppFixture.NewDbContext();
-        db.Users.Add(user);
-        await db.SaveChangesAsync();
-        return user;
-    }
-
-    public static async Task<HistoryEvent> AddEventAsync(string userId, DateTime? time = null, double alcohol = 0, EventStatus status = EventStatus.accepted)
-    {
-        await using var db = AppFixture.NewDbContext();
-        var passEvent = new HistoryEvent { UserId = userId, Temperature = "36.6", Alcohol = alcohol, Status = status, DateTime = time ?? DateTime.UtcNow };
-        db.HistoryEvents.Add(passEvent);
-        await db.SaveChangesAsync();
-        return passEvent;
-    }
-
-    public static Task<HttpResponseMessage> PostCycleAsync(bool isTest, double alcohol, params FaceModel[] faces) =>
-        AppFixture.NewClient().PostAsJsonAsync($"/api/Home/CycleStart?alcohol={alcohol.ToString(System.Globalization.CultureInfo.InvariantCulture)}",
-            new TabletEventModel { faces = faces, isTest = isTest });
-
-    public static FaceModel Face(User user) =>
-        new() { Recognized = true, Name = user.Name, UserId = user.Id, Image = Image, Temperature = 36.6, PersonId = "" };
-
-    public static async Task<List<HistoryEvent>> EventsOfAsync(string userId, int atLeast = 1) =>
-        await StartupTests.WaitForAsync(async () =>
-        {
-            await using var db = AppFixture.NewDbContext();
-            return await db.HistoryEvents.Where(e => e.UserId == userId).ToListAsync();
-        }, events => events.Count >= atLeast);
-
-    /// <summary>
-    /// Saves the settings through the API as an Admin does, so CycleStart works with them.
-    /// </summary>
-    public static async Task SaveSettingsAsync(Action<Settings> change)
-    {
-        using var admin = await AppFixture.LoginAsync();
-        var settings = (await admin.GetFromJsonAsync<Settings>("/api/Home/GetSettings"))!;
-        change(settings);
-        (await admin.PostAsJsonAsync("/api/Home/SaveSettings", settings)).EnsureSuccessStatusCode();
-    }
-
     [Fact]
     public async Task KnownUserIsMeasuredByTheAlcotesterAndTheScreensAreTold()
     {
@@ -82,7 +35,7 @@ public class CycleTests(AppFixture app)
         var passEvent = Assert.Single(await EventsOfAsync(user.Id));
         Assert.Equal(EventStatus.declined, passEvent.Status);
         Assert.Equal(0.25, passEvent.Alcohol);
-        var end = Assert.Single(await StartupTests.WaitForAsync(() => Task.FromResult(screen.Results.ToList()), r => r.Count > 0));
+        var end = Assert.Single(await AppFixture.WaitForAsync(() => Task.FromResult(screen.Results.ToList()), r => r.Count > 0));
         Assert.Contains(screen.Starts, s => s.GetProperty("name").GetString() == user.Name);
         Assert.Equal(0.25, end.GetProperty("value").GetDouble());
         Assert.False(end.GetProperty("accessAllow").GetBoolean());
@@ -103,7 +56,7 @@ public class CycleTests(AppFixture app)
         await PostCycleAsync(true, alcohol, Face(user));
 
         Assert.Equal(status, Assert.Single(await EventsOfAsync(user.Id)).Status);
-        var end = await StartupTests.WaitForAsync(() => Task.FromResult(screen.Results.ToList()), r => r.Count > 0);
+        var end = await AppFixture.WaitForAsync(() => Task.FromResult(screen.Results.ToList()), r => r.Count > 0);
         Assert.Equal(allowed, Assert.Single(end).GetProperty("accessAllow").GetBoolean());
     }
 
@@ -119,7 +72,7 @@ public class CycleTests(AppFixture app)
 
         await using (var db = AppFixture.NewDbContext())
             Assert.Equal(before + 1, await db.UnIdentifiedUser.CountAsync());
-        var end = await StartupTests.WaitForAsync(() => Task.FromResult(screen.Results.ToList()), r => r.Count > 0);
+        var end = await AppFixture.WaitForAsync(() => Task.FromResult(screen.Results.ToList()), r => r.Count > 0);
         Assert.Contains(screen.Starts, s => !s.GetProperty("recognized").GetBoolean());
         Assert.Equal(0, Assert.Single(end).GetProperty("value").GetDouble());
     }
@@ -268,7 +221,7 @@ public class CycleTests(AppFixture app)
         await caller.Connection.InvokeAsync("StartLoop", new FaceModel { Name = "Через хаб" });
         await caller.Connection.InvokeAsync("EndLoop", new { success = true, accessAllow = false, value = 0.4 });
 
-        await StartupTests.WaitForAsync(() => Task.FromResult(screen.Ends.Count + caller.Ends.Count), n => n >= 4);
+        await AppFixture.WaitForAsync(() => Task.FromResult(screen.Ends.Count + caller.Ends.Count), n => n >= 4);
         Assert.Equal(["Сидоров", "Через хаб"], screen.Starts.Select(s => s.GetProperty("name").GetString()));
         Assert.Equal([0.1, 0.4], screen.Ends.Select(e => e.GetProperty("value").GetDouble()));
         Assert.Equal(2, caller.Starts.Count);

@@ -66,7 +66,7 @@ public class HousekeepingTests(AppFixture app)
 
         DbManagerService.Initialize(app.Services.GetRequiredService<ILogger<HousekeepingTests>>(), configuration);
 
-        var settings = await StartupTests.WaitForAsync(async () =>
+        var settings = await AppFixture.WaitForAsync(async () =>
         {
             await using var db = AppFixture.NewDbContext();
             return await db.AppSettings.SingleAsync();

@@ -13,7 +13,7 @@ namespace local_api.Tests;
 /// Reports, report by mail and over TCP, worked time, report download (jobs H, F).
 /// </summary>
 [Collection("app")]
-public class ReportTests(AppFixture app)
+public class ReportTests
 {
     /// <summary>
     /// The report rows of one user: RecordId, CardId, Name, Role, Temperature, Alcohol, DateTime, Status.
@@ -31,11 +31,11 @@ public class ReportTests(AppFixture app)
     [Fact]
     public async Task JsonReportListsThePeriodsEventsWithoutRemovedUsers()
     {
-        var user = await CycleTests.AddUserAsync("report-json");
-        var removed = await CycleTests.AddUserAsync("report-json-removed");
-        var first = await CycleTests.AddEventAsync(user.Id, new DateTime(2020, 5, 1, 8, 0, 0, DateTimeKind.Utc));
-        var second = await CycleTests.AddEventAsync(user.Id, new DateTime(2020, 5, 1, 17, 0, 0, DateTimeKind.Utc), 0.3, EventStatus.declined);
-        await CycleTests.AddEventAsync(removed.Id, new DateTime(2020, 5, 1, 9, 0, 0, DateTimeKind.Utc));
+        var user = await AppFixture.AddUserAsync("report-json");
+        var removed = await AppFixture.AddUserAsync("report-json-removed");
+        var first = await AppFixture.AddEventAsync(user.Id, new DateTime(2020, 5, 1, 8, 0, 0, DateTimeKind.Utc));
+        var second = await AppFixture.AddEventAsync(user.Id, new DateTime(2020, 5, 1, 17, 0, 0, DateTimeKind.Utc), 0.3, EventStatus.declined);
+        await AppFixture.AddEventAsync(removed.Id, new DateTime(2020, 5, 1, 9, 0, 0, DateTimeKind.Utc));
         await using (var db = AppFixture.NewDbContext())
             await db.Users.Where(u => u.Id == removed.Id).ExecuteUpdateAsync(u => u.SetProperty(x => x.Status, UserStatus.Removed));
         using var admin = await AppFixture.LoginAsync();
@@ -58,10 +58,10 @@ public class ReportTests(AppFixture app)
     [Fact]
     public async Task XlsxReportHoldsTodaysEventsAndIsDownloadedMailedAndSentOverTcp()
     {
-        var user = await CycleTests.AddUserAsync("report-xlsx");
-        var accepted = await CycleTests.AddEventAsync(user.Id, DateTime.UtcNow);
-        var declined = await CycleTests.AddEventAsync(user.Id, DateTime.UtcNow, 0.45, EventStatus.declined);
-        await CycleTests.AddEventAsync(user.Id, DateTime.UtcNow.AddDays(-2));
+        var user = await AppFixture.AddUserAsync("report-xlsx");
+        var accepted = await AppFixture.AddEventAsync(user.Id, DateTime.UtcNow);
+        var declined = await AppFixture.AddEventAsync(user.Id, DateTime.UtcNow, 0.45, EventStatus.declined);
+        await AppFixture.AddEventAsync(user.Id, DateTime.UtcNow.AddDays(-2));
         using var admin = await AppFixture.LoginAsync();
         var period = new { Start = DateTime.Today, End = DateTime.Today.AddDays(1) };
 
@@ -75,7 +75,7 @@ public class ReportTests(AppFixture app)
         Assert.Equal([user.Id, user.Name, user.Role, "36.6", "0.45"], rows[1][1..6]);
         Assert.Equal("declined", rows[1][7]);
 
-        await CycleTests.SaveSettingsAsync(s =>
+        await AppFixture.SaveSettingsAsync(s =>
         {
             s.SmtpServerAddress = "localhost"; s.SmtpServerPort = StandinHost.Smtp; s.SmtpServerUser = "checkpoint@example.local";
             s.SmtpServerPass = "secret"; s.SmtpServerSendTo = "chief@example.local";
@@ -88,9 +88,9 @@ public class ReportTests(AppFixture app)
         }
         finally
         {
-            await CycleTests.SaveSettingsAsync(s => s.SmtpServerAddress = "");
+            await AppFixture.SaveSettingsAsync(s => s.SmtpServerAddress = "");
         }
-        var mail = await StartupTests.WaitForAsync(() => Task.FromResult(SmtpStandin.Mails.LastOrDefault()), m => m is not null);
+        var mail = await AppFixture.WaitForAsync(() => Task.FromResult(SmtpStandin.Mails.LastOrDefault()), m => m is not null);
         Assert.Equal(["chief@example.local"], mail!.To);
         var (name, content) = Assert.Single(mail.Attachments);
         Assert.Equal($"Report_{DateTime.Now:dd-MM-yyyy}.xlsx", name);
@@ -122,8 +122,8 @@ public class ReportTests(AppFixture app)
     [Fact]
     public async Task ReportDownloadsComplexNameAndReportDetailsAreServed()
     {
-        var user = await CycleTests.AddUserAsync("report-download");
-        await CycleTests.AddEventAsync(user.Id, DateTime.UtcNow);
+        var user = await AppFixture.AddUserAsync("report-download");
+        await AppFixture.AddEventAsync(user.Id, DateTime.UtcNow);
         var client = AppFixture.NewClient();
 
         Assert.Single(RowsOf(await client.GetByteArrayAsync("/api/Notifications/GetXslxReport"), user.Id));
@@ -140,11 +140,11 @@ public class ReportTests(AppFixture app)
     [Fact]
     public async Task WorkedTimeSumsFirstToLastEventOfEachDay()
     {
-        var user = await CycleTests.AddUserAsync("worked-time");
+        var user = await AppFixture.AddUserAsync("worked-time");
         var today = DateTime.UtcNow.Date;
         foreach (var time in new[] { today.AddDays(-2).AddHours(8), today.AddDays(-2).AddHours(12), today.AddDays(-2).AddHours(17),
                      today.AddDays(-1).AddHours(9), today.AddDays(-1).AddHours(12.5), today.AddHours(1), today.AddHours(10) })
-            await CycleTests.AddEventAsync(user.Id, time);
+            await AppFixture.AddEventAsync(user.Id, time);
         var client = AppFixture.NewClient();
 
         async Task<double> HoursAsync(string query) =>

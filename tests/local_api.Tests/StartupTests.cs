@@ -8,6 +8,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Standins;
 
+using static local_api.Tests.AppFixture;
+
 namespace local_api.Tests;
 
 /// <summary>
@@ -139,17 +141,5 @@ public class StartupTests(AppFixture app)
         var entry = await WaitForAsync(() => Task.FromResult(LokiStandin.Entries.FirstOrDefault(e => e.Labels.ContainsKey("app"))),
             e => e is not null, TimeSpan.FromSeconds(75));
         Assert.Equal("PlaceholderName", entry!.Labels["app"]);
-    }
-
-    public static async Task<T> WaitForAsync<T>(Func<Task<T>> read, Func<T, bool> done, TimeSpan? timeout = null)
-    {
-        var until = DateTime.UtcNow + (timeout ?? TimeSpan.FromSeconds(10));
-        while (true)
-        {
-            var value = await read();
-            if (done(value) || DateTime.UtcNow > until)
-                return value;
-            await Task.Delay(200);
-        }
     }
 }

@@ -22,14 +22,14 @@ public class SyncTests(AppFixture app)
 
     private static async Task WithSyncAsync(Func<Task> run, bool newSync = false)
     {
-        await CycleTests.SaveSettingsAsync(s => { s.EnableSync = true; s.EnableUsersSync = true; s.NewSyncEnabled = newSync; });
+        await AppFixture.SaveSettingsAsync(s => { s.EnableSync = true; s.EnableUsersSync = true; s.NewSyncEnabled = newSync; });
         try
         {
             await run();
         }
         finally
         {
-            await CycleTests.SaveSettingsAsync(s => { s.EnableSync = false; s.EnableUsersSync = false; s.NewSyncEnabled = false; });
+            await AppFixture.SaveSettingsAsync(s => { s.EnableSync = false; s.EnableUsersSync = false; s.NewSyncEnabled = false; });
         }
     }
 
@@ -50,7 +50,7 @@ public class SyncTests(AppFixture app)
     /// again until the database shows the result.
     /// </summary>
     private static async Task<T?> SyncUntilAsync<T>(Func<Data.Database.ApplicationDbContext, Task<T?>> read, Func<T?, bool> done) =>
-        await StartupTests.WaitForAsync(async () =>
+        await AppFixture.WaitForAsync(async () =>
         {
             await ForcedSyncAsync();
             await Task.Delay(300);
@@ -61,8 +61,8 @@ public class SyncTests(AppFixture app)
     [Fact]
     public async Task ForcedSyncSendsUsersAndEventsAndPullsTheServerUsers()
     {
-        var local = await CycleTests.AddUserAsync("sync-local");
-        var passEvent = await CycleTests.AddEventAsync(local.Id);
+        var local = await AppFixture.AddUserAsync("sync-local");
+        var passEvent = await AppFixture.AddEventAsync(local.Id);
         var serverId = Guid.NewGuid().ToString();
         SyncServerStandin.AddUser(serverId, "Серверный Савва Саввич", DateTime.UtcNow);
 
@@ -90,7 +90,7 @@ public class SyncTests(AppFixture app)
         await WithSyncAsync(async () =>
         {
             await ForcedSyncAsync();
-            var sent = await StartupTests.WaitForAsync(() => Task.FromResult(SyncServerStandin.Complexes.GetValueOrDefault("PlaceholderName")), c => c is not null);
+            var sent = await AppFixture.WaitForAsync(() => Task.FromResult(SyncServerStandin.Complexes.GetValueOrDefault("PlaceholderName")), c => c is not null);
             Assert.Equal(10000, (int)sent!["TimeOut"]!);
 
             sent["TimeOut"] = 12345;
@@ -99,7 +99,7 @@ public class SyncTests(AppFixture app)
             var applied = await SyncUntilAsync(db => db.AppSettings.SingleAsync()!, s => s!.TimeOut == 12345);
             Assert.Equal(30000, applied!.SyncInterval);
         });
-        await CycleTests.SaveSettingsAsync(s => { s.TimeOut = 10000; s.SyncInterval = 60000; });
+        await AppFixture.SaveSettingsAsync(s => { s.TimeOut = 10000; s.SyncInterval = 60000; });
     }
 
     [Fact]
@@ -126,9 +126,9 @@ public class SyncTests(AppFixture app)
     [Fact]
     public async Task VideosFollowTheirEventsAndAVideoWithoutItsFileIsRemoved()
     {
-        var user = await CycleTests.AddUserAsync("sync-videos");
-        var video = await AddVideoAsync((await CycleTests.AddEventAsync(user.Id)).Id);
-        var lost = await AddVideoAsync((await CycleTests.AddEventAsync(user.Id)).Id, fileExists: false);
+        var user = await AppFixture.AddUserAsync("sync-videos");
+        var video = await AddVideoAsync((await AppFixture.AddEventAsync(user.Id)).Id);
+        var lost = await AddVideoAsync((await AppFixture.AddEventAsync(user.Id)).Id, fileExists: false);
 
         await WithSyncAsync(async () =>
         {
@@ -146,8 +146,8 @@ public class SyncTests(AppFixture app)
     [Fact]
     public async Task NewSyncSendsEachEventWithItsVideo()
     {
-        var user = await CycleTests.AddUserAsync("sync-new");
-        var passEvent = await CycleTests.AddEventAsync(user.Id);
+        var user = await AppFixture.AddUserAsync("sync-new");
+        var passEvent = await AppFixture.AddEventAsync(user.Id);
         var video = await AddVideoAsync(passEvent.Id);
 
         await WithSyncAsync(async () =>
@@ -166,8 +166,8 @@ public class SyncTests(AppFixture app)
     [Fact]
     public async Task SyncAllSettingsSendEverythingAgain()
     {
-        var user = await CycleTests.AddUserAsync("sync-all");
-        var passEvent = await CycleTests.AddEventAsync(user.Id);
+        var user = await AppFixture.AddUserAsync("sync-all");
+        var passEvent = await AppFixture.AddEventAsync(user.Id);
         await using (var db = AppFixture.NewDbContext())
         {
             await db.Users.Where(u => u.Id == user.Id).ExecuteUpdateAsync(u => u.SetProperty(x => x.Synchronized, true));

@@ -12,7 +12,7 @@ namespace local_api.Tests;
 /// Users, photos, unidentified faces and the face terminal (job E).
 /// </summary>
 [Collection("app")]
-public class UserTests(AppFixture app)
+public class UserTests
 {
     private const string Photo = "/9j/4AAQSkZJRg==";
 
@@ -156,7 +156,7 @@ public class UserTests(AppFixture app)
     [Fact]
     public async Task UnidentifiedFaceIsListedAndRegisteredAsAUser()
     {
-        await CycleTests.PostCycleAsync(true, 0, new Models.Tablet.FaceModel { Name = "", UserId = "", Image = "data:image/jpeg;base64,UNID" });
+        await AppFixture.PostCycleAsync(true, 0, new Models.Tablet.FaceModel { Name = "", UserId = "", Image = "data:image/jpeg;base64,UNID" });
         using var admin = await AppFixture.LoginAsync();
         var faces = await admin.GetFromJsonAsync<JsonElement[]>("/api/User/GetAnonymUsers");
         var face = faces!.First();
@@ -213,7 +213,7 @@ public class UserTests(AppFixture app)
         {
             await SetTerminalAsync(true);
         }
-        var withoutPhoto = await CycleTests.AddUserAsync("terminal-no-photo");
+        var withoutPhoto = await AppFixture.AddUserAsync("terminal-no-photo");
 
         var stillMissing = await AppFixture.NewClient().GetFromJsonAsync<string[]>("/api/User/FixEmptyIdTerminalUsers");
 

@@ -21,8 +21,9 @@ public static class SyncServerStandin
 
     public static void Map(IEndpointRouteBuilder app)
     {
+        // Change times to the microsecond, as a server that keeps them in a database holds them.
         foreach (var name in new[] { "Серверов Семён Семёнович", "Облачная Ольга Олеговна" })
-            AddUser(Guid.NewGuid().ToString(), name, DateTime.UtcNow);
+            AddUser(Guid.NewGuid().ToString(), name, new DateTime(DateTime.UtcNow.Ticks / 10 * 10, DateTimeKind.Utc));
 
         app.MapGet("/", () => "sync server stand-in");
 

@@ -214,10 +214,8 @@ public class CycleTests
         await using var caller = await LoopListener.ConnectAsync();
         var client = AppFixture.NewClient();
 
-        // LoopController reads the body with the member names as written.
-        var asWritten = new JsonSerializerOptions();
-        (await client.PostAsJsonAsync("/api/Loop/StartLoop", new { Recognized = true, Name = "Сидоров", Image = "AAAA", Temperature = 36.6 }, asWritten)).EnsureSuccessStatusCode();
-        (await client.PostAsJsonAsync("/api/Loop/EndLoop", new { Success = true, AccessAllow = true, Value = 0.1 }, asWritten)).EnsureSuccessStatusCode();
+        (await client.PostAsJsonAsync("/api/Loop/StartLoop", new { recognized = true, name = "Сидоров", image = "AAAA", temperature = 36.6 })).EnsureSuccessStatusCode();
+        (await client.PostAsJsonAsync("/api/Loop/EndLoop", new { success = true, accessAllow = true, value = 0.1 })).EnsureSuccessStatusCode();
         await caller.Connection.InvokeAsync("StartLoop", new FaceModel { Name = "Через хаб" });
         await caller.Connection.InvokeAsync("EndLoop", new { success = true, accessAllow = false, value = 0.4 });
 

@@ -47,7 +47,7 @@ namespace local_api.Controllers
         [HttpPost]
         public async Task<IActionResult> StartLoop(object data)
         {
-            var deserializev = JsonSerializer.Deserialize<FaceModel>(data.ToString());
+            var deserializev = JsonSerializer.Deserialize<FaceModel>(data.ToString(), JsonSerializerOptions.Web);
             await _signal.Clients
                .All
                .StartLoop(new FaceModel()
@@ -76,7 +76,7 @@ namespace local_api.Controllers
         [HttpPost]
         public async Task<IActionResult> EndLoop(object data)
         {
-            var deserializev = JsonSerializer.Deserialize<AnalyzeResultModel>(data.ToString());
+            var deserializev = JsonSerializer.Deserialize<AnalyzeResultModel>(data.ToString(), JsonSerializerOptions.Web);
             await _signal.Clients
                .All
                .EndLoop(new AnalyzeResultModel()

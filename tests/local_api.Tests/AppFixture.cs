@@ -124,9 +124,24 @@ public sealed class AppFixture : WebApplicationFactory<Program>, IAsyncLifetime
         }
     }
 
+    /// <summary>
+    /// Program's own app.Run stops and disposes the host once this factory stops it; when it gets
+    /// there first, the factory's stop finds SyncServiceReborn already disposed.
+    /// </summary>
+    public override async ValueTask DisposeAsync()
+    {
+        try
+        {
+            await base.DisposeAsync();
+        }
+        catch (ObjectDisposedException)
+        {
+        }
+    }
+
     async Task IAsyncLifetime.DisposeAsync()
     {
-        await base.DisposeAsync();
+        await DisposeAsync();
         await Standins.StopAsync();
         await Standins.DisposeAsync();
     }

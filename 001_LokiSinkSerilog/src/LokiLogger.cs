@@ -8,6 +8,7 @@ namespace LokiSinkSerilog;
 public class LokiLogger : IDisposable
 {
     private readonly HttpService _httpService;
+    private readonly HttpClient _httpClient;
     private readonly string _labelName;
     private readonly string _labelValue;
     private readonly BlockingCollection<LogItem> _queue;
@@ -23,9 +24,8 @@ public class LokiLogger : IDisposable
         _queue = new BlockingCollection<LogItem>(maxQueueSize); 
         _cts = new CancellationTokenSource();
         
-        _httpService = new(
-            new HttpClient { BaseAddress = new Uri(address ?? "https://loki-logger.logs.example") }, 
-            new SelfLogger(this));
+        _httpClient = new HttpClient { BaseAddress = new Uri(address ?? "https://loki-logger.logs.example") };
+        _httpService = new(_httpClient, new SelfLogger(this));
         
         // The worker starts in the constructor, so the instance begins polling before any caller
         // has used it.
@@ -84,7 +84,7 @@ public class LokiLogger : IDisposable
                     }).ToArray()
             };
 
-            var result = await _httpService.PostAsync("/loki/api/v1/push", payload, token);
+            using var result = await _httpService.PostAsync("/loki/api/v1/push", payload, token);
             
             if (result == null)
             {
@@ -129,7 +129,7 @@ public class LokiLogger : IDisposable
     {
         try
         {
-            var response = await _httpService.GetAsync(url);
+            using var response = await _httpService.GetAsync(url);
             return response?.IsSuccessStatusCode ?? false;
         }
         catch
@@ -160,8 +160,18 @@ public class LokiLogger : IDisposable
         {
             Log("Error", $"LokiLogger unexpected error during Dispose: {ex.Message}", true);
         }
+
+        // Entries still queued are sent in batches while the server answers, as the worker does.
+        if (IsServerAvailable("loki/api/v1/labels").Result)
+        {
+            foreach (var batch in _queue.GetConsumingEnumerable().Chunk(_batchSize))
+            {
+                SendBatch(batch.ToList(), CancellationToken.None).Wait();
+            }
+        }
         
         _cts.Dispose();
+        _httpClient.Dispose();
     }
 
     /// <summary>

@@ -78,6 +78,20 @@ public class DatabaseResetService
         }
         catch { }
 
+        List<UserPhoto> userPhotos = new();
+        try
+        {
+            userPhotos = await _dbContext.UserPhotos.AsNoTracking().ToListAsync();
+        }
+        catch { }
+
+        List<Roles> roles = new();
+        try
+        {
+            roles = await _dbContext.Roles.AsNoTracking().ToListAsync();
+        }
+        catch { }
+
 
         // CASCADE also drops foreign keys and views that depend on these tables, so the order of
         // the drops does not matter.
@@ -91,7 +105,12 @@ public class DatabaseResetService
             "DROP TABLE IF EXISTS \"public\".\"HistoryEvents\" CASCADE;",
 
             "DROP TABLE IF EXISTS \"public\".\"Users\" CASCADE;",
-            "DROP TABLE IF EXISTS \"public\".\"UnIdentifiedUser\" CASCADE;"
+            "DROP TABLE IF EXISTS \"public\".\"UnIdentifiedUser\" CASCADE;",
+            "DROP TABLE IF EXISTS \"public\".\"UserPhotos\" CASCADE;",
+            "DROP TABLE IF EXISTS \"public\".\"Roles\" CASCADE;",
+
+            // Without its history the migrations see nothing applied and create every table again.
+            "DROP TABLE IF EXISTS \"public\".\"__EFMigrationsHistory\" CASCADE;"
         };
 
         foreach (var sql in sqlCommands)
@@ -150,8 +169,30 @@ public class DatabaseResetService
         }
         catch (Exception ex) { Console.WriteLine(ex.Message); }
 
+        try { if (userPhotos.Any()) { _dbContext.UserPhotos.AddRange(userPhotos); } } catch (Exception ex) { Console.WriteLine(ex.Message); }
+
+        // Seed roles written by migrations give way to the saved ones, as the settings rows do.
+        try { if (roles.Any()) { _dbContext.Roles.RemoveRange(await _dbContext.Roles.AsNoTracking().ToListAsync()); _dbContext.Roles.AddRange(roles); } } catch (Exception ex) { Console.WriteLine(ex.Message); }
+
         // Every restored table is written in this one call, so a single rejected row makes the
         // whole restore fail and leaves the new tables empty.
         await _dbContext.SaveChangesAsync();
+
+        // The restored rows keep their ids, so each identity goes on after the highest of them
+        // and new rows do not collide with them.
+        sqlCommands = new List<string>
+        {
+            "SELECT setval(pg_get_serial_sequence('\"public\".\"AppSettings\"', 'Id'), MAX(\"Id\")) FROM \"public\".\"AppSettings\";",
+            "SELECT setval(pg_get_serial_sequence('\"public\".\"HistoryEvents\"', 'Id'), MAX(\"Id\")) FROM \"public\".\"HistoryEvents\";",
+            "SELECT setval(pg_get_serial_sequence('\"public\".\"HistoryVideos\"', 'Id'), MAX(\"Id\")) FROM \"public\".\"HistoryVideos\";",
+            "SELECT setval(pg_get_serial_sequence('\"public\".\"UsersThatTriedToSpoof\"', 'Id'), MAX(\"Id\")) FROM \"public\".\"UsersThatTriedToSpoof\";",
+            "SELECT setval(pg_get_serial_sequence('\"public\".\"UserPhotos\"', 'Id'), MAX(\"Id\")) FROM \"public\".\"UserPhotos\";",
+            "SELECT setval(pg_get_serial_sequence('\"public\".\"Roles\"', 'Id'), MAX(\"Id\")) FROM \"public\".\"Roles\";"
+        };
+
+        foreach (var sql in sqlCommands)
+        {
+            await _dbContext.Database.ExecuteSqlRawAsync(sql);
+        }
     }
 }

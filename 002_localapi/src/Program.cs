@@ -116,11 +116,10 @@ builder.Services.AddHttpClient<HttpService>(client =>
 })
 .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler());
 
-// The same type is registered as a singleton and as a hosted service, so these are separate
-// registrations.
+// The hosted service is the registered singleton, so the controllers reach the running sync.
 builder.Services.AddSingleton<SyncServiceReborn>();
 
-builder.Services.AddHostedService<SyncServiceReborn>();
+builder.Services.AddHostedService(serviceProvider => serviceProvider.GetRequiredService<SyncServiceReborn>());
 
 builder.Services.AddSingleton<StreamTestRecordingService>();
 
@@ -130,7 +129,7 @@ builder.Services.AddSingleton<AutomaticShortRecordingService>();
 if (OperatingSystem.IsWindows())
 {
     builder.Services.AddSingleton<UpdateAutomaticService>();
-    builder.Services.AddHostedService<UpdateAutomaticService>();
+    builder.Services.AddHostedService(serviceProvider => serviceProvider.GetRequiredService<UpdateAutomaticService>());
 }
 
 builder.Services.ConfigureApplicationCookie(config =>

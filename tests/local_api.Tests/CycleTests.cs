@@ -3,7 +3,13 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using local_api.Models.Database;
 using local_api.Models.Tablet;
+using client_api.Hubs;
+using local_api.Data.Alcotester;
+using local_api.loopCycle;
+using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.EntityFrameworkCore;
 using Standins;
 
@@ -15,7 +21,7 @@ namespace local_api.Tests;
 /// The test cycle: CycleStart, TriggerTest and the loop screens (jobs C, F, I).
 /// </summary>
 [Collection("app")]
-public class CycleTests
+public class CycleTests(AppFixture app)
 {
     [Fact]
     public async Task KnownUserIsMeasuredByTheAlcotesterAndTheScreensAreTold()
@@ -145,14 +151,16 @@ public class CycleTests
         Assert.Equal(startsBefore, AlcotesterStandin.Commands.Count(c => c.Contains("startTest")));
     }
 
-    [Fact]
-    public async Task NoReadingIsStoredAsErrorWhenUncompletedTestsAreKept()
+    [Theory]
+    [InlineData("http://127.0.0.1:9/cmd")]
+    [InlineData("http://127.0.0.1:5101/missing")]
+    public async Task NoReadingIsStoredAsErrorWhenUncompletedTestsAreKept(string alcotesterAddress)
     {
-        var user = await AddUserAsync("cycle-no-reading");
-        await SaveSettingsAsync(s => { s.AlcotesterAddress = "http://127.0.0.1:9/cmd"; s.TimeOut = 1000; s.SyncNoneCompleted = true; });
+        var user = await AddUserAsync($"cycle-no-reading-{alcotesterAddress.Length}");
+        await SaveSettingsAsync(s => { s.AlcotesterAddress = alcotesterAddress; s.TimeOut = 1000; s.SyncNoneCompleted = true; });
         try
         {
-            await PostCycleAsync(false, 0, Face(user));
+            Assert.Equal(HttpStatusCode.OK, (await PostCycleAsync(false, 0, Face(user))).StatusCode);
         }
         finally
         {
@@ -161,6 +169,15 @@ public class CycleTests
 
         var passEvent = Assert.Single(await EventsOfAsync(user.Id));
         Assert.Equal(EventStatus.error, passEvent.Status);
+    }
+
+    [Fact]
+    public async Task StatusPollingGoesOnWhileTheAlcotesterAnswersAnError()
+    {
+        var hub = app.Services.GetRequiredService<IHubContext<SignalRHub, ILoopCycle>>();
+        var polling = AlcoInteraction.GetAlcoStatus(0.1, hub, $"http://127.0.0.1:{StandinHost.Alcotester}/missing", NullLogger.Instance);
+        await Task.WhenAny(polling, Task.Delay(3000));
+        Assert.False(polling.IsCompleted, polling.Exception?.ToString());
     }
 
     [Fact]

@@ -50,8 +50,9 @@ public class HousekeepingTests(AppFixture app)
     {
         var logs = Directory.CreateTempSubdirectory("logs").FullName;
         string[] oldLogs = ["app-20200101.log", "app-20200101_001.log"];
-        var todaysLog = $"app-{DateTime.UtcNow:yyyyMMdd}.log";
-        foreach (var name in oldLogs.Append(todaysLog))
+        // Today's logs stay, also one with a sequence number and one too short to hold a date.
+        string[] keptLogs = [$"app-{DateTime.UtcNow:yyyyMMdd}.log", $"app-{DateTime.UtcNow:yyyyMMdd}_001.log", "app.log"];
+        foreach (var name in oldLogs.Concat(keptLogs))
             await File.WriteAllTextAsync(Path.Combine(logs, name), "log");
         UnIdentifiedUser old = new() { UrlFoto = "OLD", DateTime = DateTime.UtcNow.AddDays(-2), LifeEnd = DateTime.UtcNow.AddDays(-1) };
         UnIdentifiedUser today = new() { UrlFoto = "TODAY", DateTime = DateTime.UtcNow, LifeEnd = DateTime.UtcNow.AddDays(1) };
@@ -73,7 +74,7 @@ public class HousekeepingTests(AppFixture app)
         }, s => s.AlcotesterNumber == "SN-0002");
         Assert.Equal("SN-0002", settings.AlcotesterNumber);
         Assert.Equal(File.ReadAllText("Scripts/version.txt"), settings.Version);
-        Assert.Equal([todaysLog], Directory.GetFiles(logs).Select(Path.GetFileName));
+        Assert.Equal(keptLogs.Order(), Directory.GetFiles(logs).Select(Path.GetFileName).Order());
         await using var check = AppFixture.NewDbContext();
         Assert.False(await check.UnIdentifiedUser.AnyAsync(u => u.Id == old.Id));
         Assert.True(await check.UnIdentifiedUser.AnyAsync(u => u.Id == today.Id));

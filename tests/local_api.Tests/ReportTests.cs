@@ -119,15 +119,26 @@ public class ReportTests
         }
     }
 
+    [Theory]
+    [InlineData("/api/Notifications/GetXslxReport")]
+    [InlineData("/api/User/DownloadReport")]
+    [InlineData("/api/User/TestTimeManagment")]
+    [InlineData("/api/User/FixEmptyIdTerminalUsers")]
+    [InlineData("/api/User/GetImageForUser?id=00000000-0000-0000-0000-000000000001")]
+    [InlineData("/api/User/GetImageForAnonym?id=1")]
+    public async Task ReportsPhotosAndTheTerminalFixNeedALogin(string url) =>
+        Assert.Equal(HttpStatusCode.Unauthorized, (await AppFixture.NewClient().GetAsync(url)).StatusCode);
+
     [Fact]
     public async Task ReportDownloadsComplexNameAndReportDetailsAreServed()
     {
         var user = await AppFixture.AddUserAsync("report-download");
         await AppFixture.AddEventAsync(user.Id, DateTime.UtcNow);
+        using var admin = await AppFixture.LoginAsync();
         var client = AppFixture.NewClient();
 
-        Assert.Single(RowsOf(await client.GetByteArrayAsync("/api/Notifications/GetXslxReport"), user.Id));
-        var download = await client.GetAsync("/api/User/DownloadReport");
+        Assert.Single(RowsOf(await admin.GetByteArrayAsync("/api/Notifications/GetXslxReport"), user.Id));
+        var download = await admin.GetAsync("/api/User/DownloadReport");
         Assert.Equal($"Отчет_{DateTime.Now:dd-MM-yyyy}.xlsx", download.Content.Headers.ContentDisposition!.FileNameStar);
         Assert.Single(RowsOf(await download.Content.ReadAsByteArrayAsync(), user.Id));
 
@@ -145,7 +156,7 @@ public class ReportTests
         foreach (var time in new[] { today.AddDays(-2).AddHours(8), today.AddDays(-2).AddHours(12), today.AddDays(-2).AddHours(17),
                      today.AddDays(-1).AddHours(9), today.AddDays(-1).AddHours(12.5), today.AddHours(1), today.AddHours(10) })
             await AppFixture.AddEventAsync(user.Id, time);
-        var client = AppFixture.NewClient();
+        using var client = await AppFixture.LoginAsync();
 
         async Task<double> HoursAsync(string query) =>
             (await client.GetFromJsonAsync<JsonElement[]>("/api/User/TestTimeManagment" + query))!
@@ -153,6 +164,6 @@ public class ReportTests
 
         Assert.Equal(12.5, await HoursAsync("?inputPeriod=week"));
         Assert.Equal(3.5, await HoursAsync("?inputPeriod=day"));
-        Assert.StartsWith("Test for TestTimeManagment executed with exception", await client.GetStringAsync("/api/User/TestTimeManagment"));
+        Assert.Equal(12.5, await HoursAsync(""));
     }
 }

@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using local_api.Models.Database;
 using local_api.Service;
+using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -28,6 +29,7 @@ public class StartupTests(AppFixture app)
         var hosted = app.Services.GetServices<IHostedService>().Select(s => s.GetType()).ToList();
         Assert.Contains(typeof(SyncServiceReborn), hosted);
         Assert.Contains(typeof(TcpNotificationHostedService), hosted);
+        Assert.Contains(app.Services.GetRequiredService<SyncServiceReborn>(), app.Services.GetServices<IHostedService>());
 
         // DbManagerService's first pass stores the alcotester's data and the version.
         var settings = await WaitForAsync(async () =>
@@ -52,6 +54,21 @@ public class StartupTests(AppFixture app)
 
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/api/Auth/Logout", null)).StatusCode);
         Assert.Equal("""{"Status":false,"Role":null}""", await client.GetStringAsync("/api/Auth/IsLogin"));
+    }
+
+    [Fact]
+    public async Task AUserWithoutARoleLogsIn()
+    {
+        using (var scope = app.Services.CreateScope())
+        {
+            var users = scope.ServiceProvider.GetRequiredService<UserManager<IdentityUser>>();
+            if (await users.FindByNameAsync("norole") is null)
+                Assert.True((await users.CreateAsync(new IdentityUser("norole"), "NoRole123!")).Succeeded);
+        }
+        using var client = AppFixture.NewClient();
+        var login = await client.PostAsJsonAsync("/api/Auth/Login", new { UserName = "norole", Password = "NoRole123!" });
+        Assert.Equal(HttpStatusCode.OK, login.StatusCode);
+        Assert.Equal("""{"Status":true,"Role":null}""", await login.Content.ReadAsStringAsync());
     }
 
     [Fact]
@@ -132,6 +149,14 @@ public class StartupTests(AppFixture app)
     {
         var document = await AppFixture.NewClient().GetFromJsonAsync<JsonElement>("/swagger/v1/swagger.json");
         Assert.True(document.GetProperty("paths").TryGetProperty("/api/Home/CycleStart", out _));
+    }
+
+    [Fact]
+    public void EntriesStillQueuedReachLokiWhenTheLoggerIsDisposed()
+    {
+        using (var logger = new LokiSinkSerilog.LokiLogger("test", "disposed", 10, address: $"http://127.0.0.1:{StandinHost.Loki}"))
+            logger.Log("Information", "queued at dispose");
+        Assert.Contains(LokiStandin.Entries, e => e.Labels.GetValueOrDefault("test") == "disposed" && e.Line == "queued at dispose");
     }
 
     [Fact]

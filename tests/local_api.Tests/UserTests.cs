@@ -87,6 +87,16 @@ public class UserTests
         Assert.Equal(HttpStatusCode.BadRequest, delete.StatusCode);
         Assert.Equal(UserStatus.NotRemoved, (await ReadUserAsync(user.Id)).Status);
 
+        // The terminal deletes the person, then refuses it again without a photo.
+        var held = await CreateUserAsync(admin, "Отказов Пётр Олегович");
+        var update = await admin.PostAsJsonAsync("/api/User/UpdateUser", new
+        {
+            UserId = held.Id, Name = held.Name, Gender = "male", Role = "МАТРОС", Photos = Array.Empty<object>()
+        });
+        Assert.Equal(HttpStatusCode.BadRequest, update.StatusCode);
+        Assert.False(TerminalStandin.Persons.ContainsKey(held.IdTerminal));
+        Assert.Equal("", (await ReadUserAsync(held.Id)).IdTerminal);
+
         var register = await admin.PostAsJsonAsync("/api/User/RegisterAnonymUser", new
         {
             User = new { Name = "Безфотов Борис Борисович", Gender = "male", Role = "МАТРОС" }, Images = Array.Empty<string>()
@@ -95,6 +105,19 @@ public class UserTests
 
         await using var db = AppFixture.NewDbContext();
         Assert.False(await db.Users.AnyAsync(u => u.Name == "Безфотов Борис Борисович"));
+    }
+
+    [Fact]
+    public async Task UserIsCreatedWithoutAPhoto()
+    {
+        using var admin = await AppFixture.LoginAsync();
+        using var form = new MultipartFormDataContent
+        {
+            { new StringContent(JsonSerializer.Serialize(new { Name = "Безликов Борис Борисович", Gender = "male", Role = "МАТРОС" })), "userInfo" }
+        };
+        Assert.Equal(HttpStatusCode.OK, (await admin.PostAsync("/api/User/CreateNewUser", form)).StatusCode);
+        await using var db = AppFixture.NewDbContext();
+        Assert.True(await db.Users.AnyAsync(u => u.Name == "Безликов Борис Борисович"));
     }
 
     [Fact]
@@ -204,10 +227,13 @@ public class UserTests
     public async Task UsersMissingOnTheTerminalAreRegisteredThere()
     {
         await SetTerminalAsync(false);
-        User withPhoto;
+        User withPhoto, removed;
+        using var admin = await AppFixture.LoginAsync();
         try
         {
-            withPhoto = await CreateUserAsync(await AppFixture.LoginAsync(), "Дорегистров Дмитрий Дмитриевич");
+            withPhoto = await CreateUserAsync(admin, "Дорегистров Дмитрий Дмитриевич");
+            removed = await CreateUserAsync(admin, "Дорегистров Удалённый Дмитриевич");
+            (await admin.PostAsync($"/api/User/DeleteUser?userId={removed.Id}", null)).EnsureSuccessStatusCode();
         }
         finally
         {
@@ -215,10 +241,12 @@ public class UserTests
         }
         var withoutPhoto = await AppFixture.AddUserAsync("terminal-no-photo");
 
-        var stillMissing = await AppFixture.NewClient().GetFromJsonAsync<string[]>("/api/User/FixEmptyIdTerminalUsers");
+        var stillMissing = await admin.GetFromJsonAsync<string[]>("/api/User/FixEmptyIdTerminalUsers");
 
         Assert.Contains(withoutPhoto.Name, stillMissing!);
         Assert.DoesNotContain(withPhoto.Name, stillMissing!);
+        Assert.DoesNotContain(removed.Name, stillMissing!);
+        Assert.DoesNotContain(TerminalStandin.Persons.Values, p => p.PersonId == removed.Id);
         var registered = await ReadUserAsync(withPhoto.Id);
         Assert.Equal(withPhoto.Id, TerminalStandin.Persons[registered.IdTerminal].PersonId);
     }

@@ -53,9 +53,8 @@ public class AuthController : Controller
                     if (result.Succeeded)
                     {
                         IList<string> role = await _userManager.GetRolesAsync(user);
-                        // Only the first role is reported; a user with no roles makes role[0]
-                        // throw.
-                        var dataLogin = JsonSerializer.Serialize(new LoginStatusModel(true, role[0]));
+                        // Only the first role is reported; a user with no roles gets none.
+                        var dataLogin = JsonSerializer.Serialize(new LoginStatusModel(true, role.FirstOrDefault()));
 
                         return Ok(dataLogin);
                     }

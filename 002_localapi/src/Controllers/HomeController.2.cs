@@ -31,7 +31,8 @@ namespace local_api.Controllers
         {
             var content = new StringContent(jsonData, Encoding.UTF8, "application/json");
             _cancelToken = new CancellationTokenSource(timeOut);
-            string responseResult = string.Empty;
+            // Any status other than 200 is answered as a failure, like an exception.
+            string responseResult = "Error";
 
             try
             {

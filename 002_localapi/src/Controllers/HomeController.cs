@@ -43,7 +43,7 @@ namespace local_api.Controllers
         [HttpPost]
         public async Task<IActionResult> CycleStart([FromBody] TabletEventModel request, [FromQuery] double alcohol = 0)
         {
-            _tempList.Add(request.faces[0].Temperature);
+            lock (_tempList) _tempList.Add(request.faces[0].Temperature);
 
             bool acquired = Semaphore.Wait(0);
             if (!acquired)
@@ -74,8 +74,12 @@ namespace local_api.Controllers
                 // _currentUser - результат идентификации по лицу, пустая строка если пользователь не определен.
                 string? userId = face?.UserId ?? "";
 
-                double averageTemp = CycleAverage(_tempList);
-                _tempList.Clear();
+                double averageTemp;
+                lock (_tempList)
+                {
+                    averageTemp = CycleAverage(_tempList);
+                    _tempList.Clear();
+                }
 
                 Task<string>? recordingTask;
                 Models.Database.User user;

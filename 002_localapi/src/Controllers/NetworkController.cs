@@ -28,7 +28,7 @@ namespace local_api.Controllers
         private async Task<(string externalIp, string localIp)> GetIps()
         {
             var nat = new NatDiscoverer();
-            var cancellationToken = new CancellationTokenSource(10000);
+            using var cancellationToken = new CancellationTokenSource(10000);
             try
             {
                 _localIp = GetLocalIPv4Address();

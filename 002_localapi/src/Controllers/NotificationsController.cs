@@ -26,6 +26,7 @@ namespace local_api.Controllers
             _reportService = reportService;
         }
         [HttpGet("GetXslxReport")]
+        [Authorize(Roles = "Admin")]
         public async Task<IActionResult> GetXslxReport()
         {
             var timestamp = DateTime.Now;

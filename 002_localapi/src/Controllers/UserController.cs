@@ -52,7 +52,7 @@ namespace local_api.Controllers
             string imageBase64 = "";
             using (var stream = new MemoryStream())
             {
-                userImage.CopyTo(stream);
+                userImage?.CopyTo(stream);
                 var imageBytes = stream.ToArray();
                 imageBase64 = Convert.ToBase64String(imageBytes);
             }
@@ -122,9 +122,9 @@ namespace local_api.Controllers
                 _logger.LogInformation("UserController, DeleteUser. Пользователь с id " + userId + " успешно удален");
                 return Ok();
             }
-            catch
+            catch (Exception ex)
             {
-                _logger.LogError("UserController, DeleteUser. Ошибка удаления пользователя");
+                _logger.LogError(ex, "UserController, DeleteUser. Ошибка удаления пользователя");
                 return BadRequest();
             }
         }
@@ -222,12 +222,12 @@ namespace local_api.Controllers
         }
 
         [HttpGet]
-        [AllowAnonymous]
+        [Authorize(Roles = "Admin")]
         public async Task<IActionResult> TestTimeManagment([FromQuery] string? inputPeriod)
         {
             try
             {
-                string period = inputPeriod.ToLower();
+                string? period = inputPeriod?.ToLower();
 
                 DateTime endDate = DateTime.SpecifyKind(DateTime.UtcNow.Date, DateTimeKind.Utc);
                 DateTime startDate;
@@ -258,7 +258,7 @@ namespace local_api.Controllers
             }
         }
         [HttpGet]
-        [AllowAnonymous]
+        [Authorize(Roles = "Admin")]
         public async Task<IActionResult> DownloadReport()
         {
             try
@@ -280,7 +280,7 @@ namespace local_api.Controllers
         }
         
         [HttpGet]
-        [AllowAnonymous]
+        [Authorize(Roles = "Admin,Operator")]
         public async Task<IActionResult> FixEmptyIdTerminalUsers() 
         {
             var res = await UsersDbMethods.FixEmptyIdTerminalUsers();
@@ -475,7 +475,7 @@ namespace local_api.Controllers
         }
 
         [HttpGet]
-        [AllowAnonymous]
+        [Authorize(Roles = "Admin,Operator")]
         [ProducesResponseType(typeof(string[]), 200)] //для swagger
         public string GetImageForUser(string id)
         {
@@ -560,7 +560,7 @@ namespace local_api.Controllers
         }
 
         [HttpGet]
-        [AllowAnonymous]
+        [Authorize(Roles = "Admin,Operator")]
         [ProducesResponseType(typeof(string[]), 200)] //для swagger
         public string GetImageForAnonym(int id)
         {

@@ -49,9 +49,8 @@ namespace local_api.Service
 
             // Track this instance
             var recording = new RecordingInstance { FilePath = filePath, Cts = cts };
-            // The list is not synchronized, while removal happens on a thread-pool thread in
-            // RunRecordingAsync.
-            _activeRecordings.Add(recording);
+            // Removal happens on a thread-pool thread in RunRecordingAsync, so both take the lock.
+            lock (_activeRecordings) _activeRecordings.Add(recording);
 
             // Fire and forget: don't await here
             Task.Run(() => RunRecordingAsync(filePath, cts.Token, recording));
@@ -121,7 +120,7 @@ namespace local_api.Service
                         CreateNoWindow = true,
                     };
                 }
-                var process = new Process { StartInfo = startInfo };
+                using var process = new Process { StartInfo = startInfo };
 
                 // The process is attached before Start so the tracked instance can reach it while
                 // the script is running.
@@ -159,7 +158,8 @@ namespace local_api.Service
             {
                 // Runs on every path, including early return and errors, so finished instances
                 // never stay tracked.
-                _activeRecordings.Remove(recording);
+                lock (_activeRecordings) _activeRecordings.Remove(recording);
+                recording.Cts.Dispose();
             }
         }
 

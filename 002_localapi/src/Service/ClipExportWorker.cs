@@ -37,10 +37,10 @@ namespace local_api.Service
                     );
                     req.Completion.TrySetResult(path);
                 }
-                catch (OperationCanceledException)
+                catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
                 {
-                    // Cancellation stops the worker; requests still queued are never completed, so
-                    // their awaiters keep waiting.
+                    // Only the host's stop ends the worker; requests still queued then are never
+                    // completed, so their awaiters keep waiting.
                     req.Completion.TrySetCanceled();
                     break;
                 }

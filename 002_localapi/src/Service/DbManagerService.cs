@@ -87,11 +87,10 @@ public class DbManagerService
 
                     foreach (string log in logs)
                     {
-                        // Throws for names shorter than 12 characters, outside the try, ending the
-                        // whole pass.
-                        var logDate = Path.GetFileName(log)!.Substring(4, 8);
                         try
                         {
+                            // Throws for names shorter than 12 characters; the catch below logs it.
+                            var logDate = Path.GetFileName(log)!.Substring(4, 8);
                             _logger.LogInformation("ManageDatabase. Попытка удаления логов: " + log);
 
                             char[] only_number_text_char = Path.GetFileName(log).ToCharArray();
@@ -100,9 +99,9 @@ public class DbManagerService
                             // "app-20240301.log" gives 20240301, deleted once older than 14 days.
                             string cleaned_date = only_number_text.Substring(0, 8);
                             bool delete = DateTime.ParseExact(cleaned_date, "yyyyMMdd", null) < minDate;
-                            // A name with more than eight digits is deleted regardless of its
-                            // date.
-                            if (only_number_text.Length > 8 || (delete && File.Exists(log)))
+                            // A name with more than eight digits, such as a date and a sequence
+                            // number, is judged by its date as well.
+                            if (delete && File.Exists(log))
                             {
                                 File.Delete(log);
                             }

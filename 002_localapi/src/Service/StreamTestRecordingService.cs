@@ -23,10 +23,16 @@ namespace local_api.Service
         /// </summary>
         private Queue<double> _startTime = new Queue<double>();
         private Queue<double> _endTime = new Queue<double>();
+        /// <summary>
+        /// The segment each queued mark was taken in, in the same order as the marks.
+        /// </summary>
+        private Queue<string> _startFiles = new Queue<string>();
+        private Queue<string> _endFiles = new Queue<string>();
         
         /// <summary>
-        /// Serialises RecordSplit calls so that two cuts never read the same queue heads or
-        /// overwrite the shared temp and concat files.
+        /// Serialises RecordSplit calls and the marks, so that two cuts never read the same queue
+        /// heads or overwrite the shared temp and concat files, and a mark never changes the queues
+        /// during a cut.
         /// </summary>
         private readonly SemaphoreSlim _videoRecordingLock = new SemaphoreSlim(1, 1);
         
@@ -101,17 +107,15 @@ namespace local_api.Service
             
             if (isStartRecording == true)
             {
-                _startFile = Directory.GetFiles(_GetDailyRecordingDir(), "*.ts").OrderBy(f => f).Last();
-                filePath = _startFile;
+                filePath = Directory.GetFiles(_GetDailyRecordingDir(), "*.ts").OrderBy(f => f).Last();
             }
             else
             {
-                _endFile = Directory.GetFiles(_GetDailyRecordingDir(), "*.ts").OrderBy(f => f).Last();
-                filePath = _endFile;
+                filePath = Directory.GetFiles(_GetDailyRecordingDir(), "*.ts").OrderBy(f => f).Last();
             }
             
             // запускаем ffprobe, фильтруем последний .ts
-            var p = new Process();
+            using var p = new Process();
             p.StartInfo.FileName = "ffprobe";
             p.StartInfo.Arguments = $"-v error -show_entries format=duration -of default=noprint_wrappers=1:nokey=1 \"{filePath}\"";
             p.StartInfo.RedirectStandardOutput = true;
@@ -134,19 +138,29 @@ namespace local_api.Service
                 seconds = 0.0;
             }
           
-            if (isStartRecording == true)
+            await _videoRecordingLock.WaitAsync();
+            try
             {
-                // Берем 5 секунд раньше начала для корректного обрезания в начале
-                seconds -= 5.0;
-                _startTime.Enqueue(seconds);
-                Log.Logger.Information("Время начала тестирования с поправкой на 5 секунд: {t}", _SecondsToHumanTime(seconds));
+                if (isStartRecording == true)
+                {
+                    // Берем 5 секунд раньше начала для корректного обрезания в начале
+                    seconds -= 5.0;
+                    _startTime.Enqueue(seconds);
+                    _startFiles.Enqueue(filePath);
+                    Log.Logger.Information("Время начала тестирования с поправкой на 5 секунд: {t}", _SecondsToHumanTime(seconds));
+                }
+                else
+                {
+                    // The end mark is the segment length at call time, i.e. the current recording
+                    // position inside the newest segment.
+                    _endTime.Enqueue(seconds);
+                    _endFiles.Enqueue(filePath);
+                    Log.Logger.Information("Время конца тестирования: {t}", _SecondsToHumanTime(seconds));
+                }
             }
-            else
+            finally
             {
-                // The end mark is the segment length at call time, i.e. the current recording
-                // position inside the newest segment.
-                _endTime.Enqueue(seconds);
-                Log.Logger.Information("Время конца тестирования: {t}", _SecondsToHumanTime(seconds));
+                _videoRecordingLock.Release();
             }
         }
 
@@ -157,6 +171,8 @@ namespace local_api.Service
             // mark.
             _startTime.Dequeue();
             _endTime.Dequeue();
+            _startFiles.Dequeue();
+            _endFiles.Dequeue();
         }
 
         /// <summary>
@@ -173,8 +189,10 @@ namespace local_api.Service
             await _videoRecordingLock.WaitAsync();
             try
             {
-                // Both segment paths must have been set by GetLastMkvDurationSeconds with a start
-                // and an end mark first.
+                // Both segment paths must have been queued by GetLastMkvDurationSeconds with a
+                // start and an end mark first; the oldest pair is cut.
+                _startFile = _startFiles.TryPeek(out var startFile) ? startFile : "";
+                _endFile = _endFiles.TryPeek(out var endFile) ? endFile : "";
                 if (string.IsNullOrEmpty(_startFile) || string.IsNullOrEmpty(_endFile))
                 {
                     throw new InvalidOperationException("Start or end file not set.");
@@ -207,7 +225,7 @@ namespace local_api.Service
                 // before -i cuts the exact range.
                 if (_startFile == _endFile)
                 {
-                    var p = new Process();
+                    using var p = new Process();
                     p.StartInfo.FileName = "ffmpeg";
                     p.StartInfo.ArgumentList.Add("-y");
                     p.StartInfo.ArgumentList.Add("-ss");
@@ -230,13 +248,15 @@ namespace local_api.Service
                     await p.StandardError.ReadToEndAsync();
                     
                     await p.WaitForExitAsync();
+                    if (p.ExitCode != 0)
+                        throw new InvalidOperationException($"ffmpeg exited with {p.ExitCode}");
                 }
                 else
                 {
                     // Cross-segment case: the first part keeps everything from the start mark to
                     // the end of the start segment, stream-copied without re-encoding.
                     string tempFile1 = Path.Combine(_GetDailyRecordingDir(), "split_part1_" + Path.GetFileName(_startFile));
-                    var p = new Process();
+                    using var p = new Process();
                     p.StartInfo.FileName = "ffmpeg";
                     p.StartInfo.Arguments = $"-y -i \"{_startFile}\" -ss {_startTime.Peek().ToString(CultureInfo.InvariantCulture)} -c copy \"{tempFile1}\"";
                     p.StartInfo.RedirectStandardOutput = true;
@@ -248,12 +268,13 @@ namespace local_api.Service
                     await p.StandardError.ReadToEndAsync();
                     
                     await p.WaitForExitAsync();
+                    if (p.ExitCode != 0)
+                        throw new InvalidOperationException($"ffmpeg exited with {p.ExitCode}");
                     
                     string tempFile2 = Path.Combine(_GetDailyRecordingDir(), "split_part2_" + Path.GetFileName(_endFile));
-                    var p2 = new Process();
+                    using var p2 = new Process();
                     p2.StartInfo.FileName = "ffmpeg";
-                    // The second part keeps the end segment from its beginning up to the end mark;
-                    // any segments recorded between the two are not included.
+                    // The second part keeps the end segment from its beginning up to the end mark.
                     p2.StartInfo.Arguments = $"-y -i \"{_endFile}\" -to {_endTime.Peek().ToString(CultureInfo.InvariantCulture)} -c copy \"{tempFile2}\"";
                     p2.StartInfo.RedirectStandardOutput = true;
                     p2.StartInfo.RedirectStandardError = true;
@@ -264,11 +285,16 @@ namespace local_api.Service
                     await p2.StandardError.ReadToEndAsync();
                     
                     await p2.WaitForExitAsync();
+                    if (p2.ExitCode != 0)
+                        throw new InvalidOperationException($"ffmpeg exited with {p2.ExitCode}");
                     
                     string concatFileList =  Path.Combine(_GetDailyRecordingDir(), "concat_list.txt");
-                    await File.WriteAllTextAsync(concatFileList, $"file '{tempFile1}'\nfile '{tempFile2}'\n");
+                    // Segments recorded between the two are joined whole between the parts.
+                    var middleFiles = Directory.GetFiles(_GetDailyRecordingDir(), "*.ts").OrderBy(f => f)
+                        .SkipWhile(f => f != _startFile).Skip(1).TakeWhile(f => f != _endFile);
+                    await File.WriteAllTextAsync(concatFileList, $"file '{tempFile1}'\n" + string.Concat(middleFiles.Select(f => $"file '{f}'\n")) + $"file '{tempFile2}'\n");
 
-                    var pConcat = new Process();
+                    using var pConcat = new Process();
                     pConcat.StartInfo.FileName = "ffmpeg";
                     pConcat.StartInfo.ArgumentList.Add("-y");
                     pConcat.StartInfo.ArgumentList.Add("-f");
@@ -291,6 +317,8 @@ namespace local_api.Service
                     await pConcat.StandardError.ReadToEndAsync();
                     
                     await pConcat.WaitForExitAsync();
+                    if (pConcat.ExitCode != 0)
+                        throw new InvalidOperationException($"ffmpeg exited with {pConcat.ExitCode}");
                     
                     File.Delete(tempFile1);
                     File.Delete(tempFile2);
@@ -303,10 +331,10 @@ namespace local_api.Service
             }
             catch (Exception ex)
             {
-                // Errors are logged and swallowed; the caller still gets the output path, which
-                // may point to a file that was never written, or an empty string if the failure
-                // came before the path was built.
+                // Errors are logged and handed on to the caller, so no path to a file that was
+                // never written is returned.
                 Log.Logger.Error("Ошибка при записи отрезка видео e:{e}", ex);
+                throw;
             }
             finally
             {
@@ -340,7 +368,7 @@ namespace local_api.Service
             await File.WriteAllLinesAsync(listFile, parts.Select(f => $"file '{f}'"));
             try
             {
-                var p = new Process();
+                using var p = new Process();
                 p.StartInfo.FileName = "ffmpeg";
                 foreach (var arg in new[] { "-y", "-f", "concat", "-safe", "0", "-i", listFile,
                              "-ss", offset.ToString(CultureInfo.InvariantCulture),

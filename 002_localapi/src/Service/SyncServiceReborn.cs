@@ -98,6 +98,8 @@ namespace local_api.Service
         {
             _cts?.Cancel();
             _cts?.Dispose();
+            // The host disposes this one instance both as the singleton and as the hosted service.
+            _cts = null;
         }
         #endregion [Запуск сервиса]
 
@@ -114,7 +116,7 @@ namespace local_api.Service
                 {
                     // Загружаем актуальные настройки из БД (например, SyncInterval и EnableSync)
                     _settings = await DbWork.GetSettings();
-                    // If this throws, the catch below logs it and the loop retries with no delay.
+                    // If this throws, the catch below logs it and waits before the loop retries.
                     ArgumentNullException.ThrowIfNull(_settings, nameof(_settings));
 
                     // The sync server address itself is probed with GET. Anything other than 200
@@ -147,6 +149,9 @@ namespace local_api.Service
                 catch (Exception ex)
                 {
                     _logger.LogError(ex, "Error in sync loop");
+                    // A failed cycle waits as a finished one does; cancelling ends the wait and the
+                    // loop.
+                    await Task.Delay(TimeSpan.FromMilliseconds(_settings?.SyncInterval ?? 60000), token).ContinueWith(_ => { });
                 }
             }
         }
@@ -203,9 +208,8 @@ namespace local_api.Service
             }
             finally
             {
-                // This reads the settings reloaded at the start of Sync. If GetSettings returned
-                // null, this line throws as well, because the catch above has already run by then.
-                if (_settings.EnableSync)
+                // This reads the settings reloaded at the start of Sync, which may be null.
+                if (_settings?.EnableSync == true)
                 {
                     _logger.LogInformation("Synchronization ended");
                 }
@@ -254,9 +258,9 @@ namespace local_api.Service
 
         private async Task SyncOnlyUsersAsync(bool syncUsersSetting)
         {
-            // Wait(0) returns false while the reset task holds the semaphore, which means users
-            // were blocked within the last hour. When it succeeds, the count is taken and never
-            // released here, so the next Wait(0) fails until ResetSemaphore releases it.
+            // Wait(0) returns false while the count is taken, which means users were synced
+            // within the last hour. When it succeeds, the count is taken and never released here,
+            // so the next Wait(0) fails until ResetSemaphore releases it.
             bool syncUsersLockAcquired = _resetAllowUserSyncLock.Wait(0);
             // The block is entered only when users sync is switched off in the settings and the
             // semaphore could not be taken. With EnableUsersSync on, users are always synced
@@ -307,10 +311,8 @@ namespace local_api.Service
             {
                 _resetTask = Task.Run(async () =>
                 {
-                    // This waits for the count taken by an earlier successful Wait(0) in
-                    // SyncOnlyUsersAsync. The one-hour delay below runs only after that count
-                    // becomes free.
-                    await _resetAllowUserSyncLock.WaitAsync();
+                    // The count was taken by an earlier successful Wait(0) in SyncOnlyUsersAsync;
+                    // it is given back after the one-hour delay below.
                     try
                     {
                         await Task.Delay(TimeSpan.FromHours(1));

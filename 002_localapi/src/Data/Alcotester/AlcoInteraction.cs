@@ -39,8 +39,9 @@ public static class AlcoInteraction
             while (state && iter < 60)
             {
                 logger.LogInformation("Запрос на статус алкотестера.{info}", string.Empty);
-                // Each request is cut off after 1500 ms; a timeout or failure comes back as
-                // {"Result":"Error"}, which leaves AnalyzerStat null and keeps the loop going.
+                // Each request is cut off after 1500 ms; a timeout, failure or other status than 200
+                // comes back as {"startTest":"Error"}, which leaves AnalyzerStat null and keeps the
+                // loop going.
                 var resultData = await AcloAction(jsonData, 1500, alcoApi);
                 var result = JsonSerializer.Deserialize<AlcoResultModel>(resultData);
 
@@ -97,14 +98,14 @@ public static class AlcoInteraction
         // The token covers only sending the request and receiving the response headers; reading
         // the body afterwards is not cancelled by it.
         CancellationTokenSource cancellationTokenSource = new(timeOut);
-        string responseResult = string.Empty;
+        // Any status other than 200 answers the same error as a failure, in a form the callers'
+        // JSON deserializer reads.
+        string responseResult = JsonSerializer.Serialize(new { startTest = "Error" });
         try
         {
             using HttpClient _httpClient = new();
             var response = await _httpClient.PostAsync(alcoApi, content, cancellationTokenSource.Token);
 
-            // Any status other than 200 returns an empty string, which the callers then pass to
-            // the JSON deserializer.
             if (response.StatusCode == System.Net.HttpStatusCode.OK)
             {
                 responseResult = await response.Content.ReadAsStringAsync();
@@ -112,7 +113,7 @@ public static class AlcoInteraction
         }
         catch
         {
-            responseResult = JsonSerializer.Serialize(new { Result = "Error" });
+            responseResult = JsonSerializer.Serialize(new { startTest = "Error" });
         }
 
         return responseResult;

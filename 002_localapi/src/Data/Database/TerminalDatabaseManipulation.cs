@@ -103,7 +103,7 @@ namespace local_api.Data.Database
                 jsonData, api);
 
             // The response body is expected to hold status and data.PersonId; status 0 is treated
-            // as success, anything else leaves id null and ends in the exception below.
+            // as success, anything else leaves id null and is handed back to the caller.
             var tabletResponse = JsonSerializer.Deserialize<TabletResponseModel>(responseResult);
             
             //get tablet id for user
@@ -115,7 +115,9 @@ namespace local_api.Data.Database
 
             if (id == null)
             {
-                throw new ArgumentNullException("Tablet id is null");
+                // The person was already deleted above, so the stored id no longer names it.
+                await UsersDbMethods.UpdateTabletId(user.User.Id, "");
+                return responseResult;
             }
 
             // The terminal assigns a new person id on every add, so the stored id must be replaced

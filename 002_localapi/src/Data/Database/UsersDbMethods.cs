@@ -313,8 +313,9 @@ public static class UsersDbMethods
         using var scope = ServiceActivator.GetScope();
         var dbContext = scope.ServiceProvider.GetService<ApplicationDbContext>();
         ArgumentNullException.ThrowIfNull(dbContext);
-        // Both null and empty IdTerminal count as not registered on the terminal.
-        var usersWithEmptyIdTerminal = await dbContext.Users.Where(u => string.IsNullOrEmpty(u.IdTerminal)).ToListAsync();
+        // Both null and empty IdTerminal count as not registered on the terminal; removed users
+        // are left out.
+        var usersWithEmptyIdTerminal = await dbContext.Users.Where(u => string.IsNullOrEmpty(u.IdTerminal) && u.Status != UserStatus.Removed).ToListAsync();
         foreach (var u in usersWithEmptyIdTerminal)
         {
             var photos = await GetUserPhotos(u.Id);
@@ -346,7 +347,7 @@ public static class UsersDbMethods
             await dbContext.SaveChangesAsync();
         }
         // Returns the names of users still without a terminal id after this pass.
-        var resultFunc = await dbContext.Users.Where(u => string.IsNullOrEmpty(u.IdTerminal)).Select(u=>u.Name).ToListAsync();
+        var resultFunc = await dbContext.Users.Where(u => string.IsNullOrEmpty(u.IdTerminal) && u.Status != UserStatus.Removed).Select(u=>u.Name).ToListAsync();
         return resultFunc;
     }
     

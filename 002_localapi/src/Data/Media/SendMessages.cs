@@ -1,4 +1,5 @@
 using local_api.Models.Database;
+using System.Globalization;
 using System.Net;
 using System.Net.Mail;
 using System.Text;
@@ -21,7 +22,7 @@ namespace local_api.Data.Media
             if (userAddress != null && userAddress != string.Empty)
             {
                 // Create result object
-                var result = new { firstName = splitedName.Length > 0 ? splitedName[0] : string.Empty, lastName = splitedName.Length > 1 ? splitedName[1] : string.Empty, middleName = splitedName.Length > 2 ? splitedName[2] : string.Empty, subdivision = subdivision, result = resultValid != null ? Convert.ToDouble(resultValid.Replace(".", ",")) : 0.0, id = userId, date = DateTime.Now.ToString("yyyy-MM-dd"), time = DateTime.Now.ToString("HH:mm:ss") };
+                var result = new { firstName = splitedName.Length > 0 ? splitedName[0] : string.Empty, lastName = splitedName.Length > 1 ? splitedName[1] : string.Empty, middleName = splitedName.Length > 2 ? splitedName[2] : string.Empty, subdivision = subdivision, result = resultValid != null ? Convert.ToDouble(resultValid.Replace(",", "."), CultureInfo.InvariantCulture) : 0.0, id = userId, date = DateTime.Now.ToString("yyyy-MM-dd"), time = DateTime.Now.ToString("HH:mm:ss") };
                 // The date and time use local time and come from two separate DateTime.Now reads,
                 // so a post made exactly at midnight can pair one day's date with the next day's
                 // time.
@@ -60,7 +61,7 @@ namespace local_api.Data.Media
             {
                 // Any port outside 0..65535 is replaced by 1 before it reaches SmtpClient. Zero
                 // still passes through.
-                SmtpClient client = new SmtpClient(settings.SmtpServerAddress)
+                using SmtpClient client = new SmtpClient(settings.SmtpServerAddress)
                 {
                     Port = (settings.SmtpServerPort < 0 || settings.SmtpServerPort > 65535) ? 1 : settings.SmtpServerPort,
                     Credentials = new NetworkCredential(settings.SmtpServerUser, settings.SmtpServerPass),
@@ -71,7 +72,7 @@ namespace local_api.Data.Media
 
                 // The SMTP login doubles as the sender address, so it must be a valid e-mail
                 // address or the MailMessage constructor throws inside the try.
-                MailMessage mailMessage = new MailMessage(settings.SmtpServerUser, settings.SmtpServerSendTo)
+                using MailMessage mailMessage = new MailMessage(settings.SmtpServerUser, settings.SmtpServerSendTo)
                 {
                     Subject = "Отчет",
                     Body = $"{name}\nПодразделение\nРезультат: {value}"
@@ -99,7 +100,7 @@ namespace local_api.Data.Media
             logger.LogInformation("SendReport. Подготовка SmtpClient (Address): {info}", settings.SmtpServerAddress);
             try
             {
-                SmtpClient client = new SmtpClient(settings.SmtpServerAddress)
+                using SmtpClient client = new SmtpClient(settings.SmtpServerAddress)
                 {
                     Port = settings.SmtpServerPort,
                     Credentials = new NetworkCredential(settings.SmtpServerUser, settings.SmtpServerPass),

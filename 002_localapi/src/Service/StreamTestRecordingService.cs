@@ -103,16 +103,8 @@ namespace local_api.Service
         // Функция для запуска ffprobe и получения длительности последнего видеочанка .ts
         public async Task GetLastMkvDurationSeconds(bool isStartRecording = true)
         {
-            string filePath = "";
-            
-            if (isStartRecording == true)
-            {
-                filePath = Directory.GetFiles(_GetDailyRecordingDir(), "*.ts").OrderBy(f => f).Last();
-            }
-            else
-            {
-                filePath = Directory.GetFiles(_GetDailyRecordingDir(), "*.ts").OrderBy(f => f).Last();
-            }
+            // Both marks are taken in the newest segment.
+            string filePath = Directory.GetFiles(_GetDailyRecordingDir(), "*.ts").OrderBy(f => f).Last();
             
             // запускаем ffprobe, фильтруем последний .ts
             using var p = new Process();

@@ -11,7 +11,7 @@ export ASPNETCORE_ENVIRONMENT=Development AppSettings__LogsFolder="$HOME/logs/"
 export OPEN_NAT_GATEWAY_URL="http://127.0.0.1:5105/upnp/control/WANIPConn1"
 dotnet build Backend.sln -v q -nologo -clp:ErrorsOnly
 dotnet tool restore >/dev/null
-(cd 002_localapi && dotnet ef database update --no-build --context ApplicationDbContext >/dev/null)
+(cd local_api && dotnet ef database update --no-build --context ApplicationDbContext >/dev/null)
 PGPASSWORD=postgres psql -q -h localhost -U postgres -d AcloDB \
   -v alcotester="http://127.0.0.1:5101/cmd" -v tablet="http://127.0.0.1:5102" -v sync="http://127.0.0.1:5103" <<'SQL'
 UPDATE "AppSettings" SET "AlcotesterAddress" = :'alcotester', "TabletAddress" = :'tablet', "SyncServerAddress" = :'sync';
@@ -23,5 +23,5 @@ trap 'kill $(jobs -p) 2>/dev/null' EXIT
 # EmulationService posts to port 8080 inside a container and to port 80 elsewhere.
 port=80
 if [ -f /.dockerenv ] || grep -qE 'docker|kubepods|containerd' /proc/1/cgroup 2>/dev/null; then port=8080; fi
-cd 002_localapi
+cd local_api
 dotnet bin/Debug/net10.0/local_api.dll --urls "http://0.0.0.0:$port"

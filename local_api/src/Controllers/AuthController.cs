@@ -92,11 +92,11 @@ public class AuthController : Controller
     [ProducesResponseType(typeof(LoginStatusModel), StatusCodes.Status200OK)]
     public async Task<IActionResult> IsLogin()
     {
-        bool IsAuthenticated = HttpContext.User.Identity.IsAuthenticated;
+        bool isAuthenticated = HttpContext.User.Identity.IsAuthenticated;
         // The reply's user name field gets the role claim, not the user's name; it is null when
         // not signed in.
         string? userName = User.FindFirstValue(ClaimTypes.Role);
-        var dataLogin = JsonSerializer.Serialize(new LoginStatusModel(IsAuthenticated, userName));
+        var dataLogin = JsonSerializer.Serialize(new LoginStatusModel(isAuthenticated, userName));
 
         return Ok(dataLogin);
     }

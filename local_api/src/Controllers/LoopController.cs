@@ -47,15 +47,15 @@ namespace local_api.Controllers
         [HttpPost]
         public async Task<IActionResult> StartLoop(object data)
         {
-            var deserializev = JsonSerializer.Deserialize<FaceModel>(data.ToString(), JsonSerializerOptions.Web);
+            var face = JsonSerializer.Deserialize<FaceModel>(data.ToString(), JsonSerializerOptions.Web);
             await _signal.Clients
                .All
                .StartLoop(new FaceModel()
                {
-                   Recognized = deserializev.Recognized,
-                   Name = deserializev.Name,
-                    Image = deserializev.Image,
-                    Temperature = deserializev.Temperature
+                   Recognized = face.Recognized,
+                   Name = face.Name,
+                    Image = face.Image,
+                    Temperature = face.Temperature
                 });
             return Ok();
         }
@@ -76,14 +76,14 @@ namespace local_api.Controllers
         [HttpPost]
         public async Task<IActionResult> EndLoop(object data)
         {
-            var deserializev = JsonSerializer.Deserialize<AnalyzeResultModel>(data.ToString(), JsonSerializerOptions.Web);
+            var result = JsonSerializer.Deserialize<AnalyzeResultModel>(data.ToString(), JsonSerializerOptions.Web);
             await _signal.Clients
                .All
                .EndLoop(new AnalyzeResultModel()
                {
-                   Success = deserializev.Success,
-                   AccessAllow = deserializev.AccessAllow,
-                   Value = deserializev.Value,
+                   Success = result.Success,
+                   AccessAllow = result.AccessAllow,
+                   Value = result.Value,
                });
             return Ok();
         }

@@ -21,9 +21,9 @@ namespace local_api.Controllers
 
         public NetworkController()
         {
-           var task = GetIps().Result;
-            _externalRouterIp = task.externalIp;
-            _localIp = task.localIp;
+           var ips = GetIps().Result;
+            _externalRouterIp = ips.externalIp;
+            _localIp = ips.localIp;
         }
         private async Task<(string externalIp, string localIp)> GetIps()
         {

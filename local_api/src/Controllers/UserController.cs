@@ -57,7 +57,7 @@ namespace local_api.Controllers
                 imageBase64 = Convert.ToBase64String(imageBytes);
             }
 
-            UserWithImages UserWithImages = new UserWithImages
+            UserWithImages userWithImages = new UserWithImages
             {
                 User = UsersDbMethods.CreateUserFromFace(user),
                 ImagesWithNumber = new List<UserImageWithNumber>
@@ -74,7 +74,7 @@ namespace local_api.Controllers
 
             if (_settings.EnableTerminal)
             {
-                string createResult = await TerminalDatabaseManipulation.CreateUserTerminalAsync(UserWithImages);
+                string createResult = await TerminalDatabaseManipulation.CreateUserTerminalAsync(userWithImages);
                 TabletResponseModel? tabletResponse = JsonSerializer.Deserialize<TabletResponseModel>(createResult);
 
                 if (tabletResponse != null)
@@ -86,7 +86,7 @@ namespace local_api.Controllers
                 }
             }
 
-            var dbRes = await DbWork.CreateNewUser(UserWithImages, tabletId);
+            var dbRes = await DbWork.CreateNewUser(userWithImages, tabletId);
             if (dbRes != null)
             {
                 _logger.LogInformation("UserController, CreateNewUser. Создание пользователя в БД завершено");
@@ -594,7 +594,7 @@ namespace local_api.Controllers
             var user = request.User;
             user.UserId = await UsersDbMethods.GenerateUniqueUserIdAsync();
 
-            var UserWithImages = new UserWithImages
+            var userWithImages = new UserWithImages
             {
                 User = UsersDbMethods.CreateUserFromFace(request.User),
                 ImagesWithNumber = request.Images.Select((image, i) => new UserImageWithNumber()
@@ -609,7 +609,7 @@ namespace local_api.Controllers
             string tabletId;
             if (_settings.EnableTerminal)
             {
-                string createResult = await TerminalDatabaseManipulation.CreateUserTerminalAsync(UserWithImages);
+                string createResult = await TerminalDatabaseManipulation.CreateUserTerminalAsync(userWithImages);
                 TabletResponseModel? tabletResponse = JsonSerializer.Deserialize<TabletResponseModel>(createResult);
 
                 if (tabletResponse != null && tabletResponse.status == 0)
@@ -630,7 +630,7 @@ namespace local_api.Controllers
 
             _logger.LogInformation("UserController, RegisterAnonymUser. Добавление анонима в БД");
 
-            var dbRes = await DbWork.CreateNewUser(UserWithImages, tabletId); 
+            var dbRes = await DbWork.CreateNewUser(userWithImages, tabletId); 
             if (dbRes != null)
             {
                 _logger.LogInformation("UserController, RegisterAnonymUser. Добавление анонима в БД завершено");

@@ -17,11 +17,11 @@ public static class AlcoInteraction
     /// Опрос с алкитестера на статус процесса дотравливания останова измерений
     /// </summary>
     /// <param name="resultValid"></param>
-    /// <param name="_signal"></param>
+    /// <param name="signal"></param>
     /// <param name="alcoApi"></param>
     /// <param name="logger"></param>
     /// <returns></returns>
-    public static async Task<string> GetAlcoStatus(double? resultValid, IHubContext<SignalRHub, ILoopCycle> _signal, string alcoApi, ILogger logger)
+    public static async Task<string> GetAlcoStatus(double? resultValid, IHubContext<SignalRHub, ILoopCycle> signal, string alcoApi, ILogger logger)
     {
         // Without a measured value no polling happens and the method only logs and returns.
         if (resultValid != null)
@@ -68,7 +68,7 @@ public static class AlcoInteraction
                     logger.LogInformation("Запрос на статус алкотестера: {info}", iter);
                     // Tells every connected screen that cleaning is still running; nothing is sent
                     // here once the device reports the end.
-                    await _signal.Clients.All.EndLoop(new AnalyzeResultModel() { Cleaning = state });
+                    await signal.Clients.All.EndLoop(new AnalyzeResultModel() { Cleaning = state });
                     iter++;
                 }
 
@@ -103,8 +103,8 @@ public static class AlcoInteraction
         string responseResult = JsonSerializer.Serialize(new { startTest = "Error" });
         try
         {
-            using HttpClient _httpClient = new();
-            var response = await _httpClient.PostAsync(alcoApi, content, cancellationTokenSource.Token);
+            using HttpClient httpClient = new();
+            var response = await httpClient.PostAsync(alcoApi, content, cancellationTokenSource.Token);
 
             if (response.StatusCode == System.Net.HttpStatusCode.OK)
             {

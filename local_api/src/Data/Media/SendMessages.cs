@@ -32,12 +32,12 @@ namespace local_api.Data.Media
                 try
                 {
                     logger.LogInformation("SendToTelegram. Отправка события  в telegram...");
-                    using (HttpClient _httpClient = new())
+                    using (HttpClient httpClient = new())
                     {
                         // The response status is not inspected, so a non-success reply still
                         // reaches the success log line. Only a thrown exception ends the method
                         // early.
-                        var response = await _httpClient.PostAsync(userAddress, content);
+                        var response = await httpClient.PostAsync(userAddress, content);
                     }
                 }
                 catch (Exception ex)

@@ -60,7 +60,7 @@ namespace local_api.Controllers
                 //Измерение времени выполнения запроса.
                 var stopWatch = System.Diagnostics.Stopwatch.StartNew();
                 _manyFaces = false;
-                _logger.LogInformation("HomeController, CycleStart [1]: Запрос на запуск цикла получен");
+                _logger.LogInformation("HomeController, CycleStart: Запрос на запуск цикла получен");
 
                 if (request.faces.Length > 1)
                     throw new Exception("Detected many faces in request");
@@ -90,7 +90,7 @@ namespace local_api.Controllers
 
                     recordingTask = Task.Run(() => _recordingService.StartRecording("Аноним Аноним Аноним"));
 
-                    // ✅ Задержка как в обычном режиме
+                    // Задержка как в обычном режиме
                     await Task.Delay(700);
                 }
                 else
@@ -112,7 +112,7 @@ namespace local_api.Controllers
 
                     recordingTask = Task.Run(() => _recordingService.StartRecording(request.faces[0].Name));
 
-                    // ✅ Небольшая задержка для инициализации видеозаписи
+                    // Небольшая задержка для инициализации видеозаписи
                     await Task.Delay(700);
 
                     // Проверка на принадлежность ФИО к служебной учётной записи
@@ -178,7 +178,7 @@ namespace local_api.Controllers
             }
             finally
             {
-                // [2] ВСЕГДА освобождаем семафор
+                // ВСЕГДА освобождаем семафор
                 if (acquired)
                     Semaphore.Release();
 

@@ -111,7 +111,7 @@ namespace local_api.Controllers
 
                 await DbWork.SaveUnidUserAsync(face.Image);
                 await Data.SendLoops.SendStartAsync(_signal, _settings, face.Image, _currentUser, face.Name, face.Temperature, false);
-                await Data.SendLoops.SendEndAsync(_signal, _settings, 00.00);
+                await Data.SendLoops.SendEndAsync(_signal, _settings, 0.00);
                 return true;
             }
             else
@@ -244,7 +244,7 @@ namespace local_api.Controllers
                                 Role = reportRole,
                                 IdCard = user.Id,
                                 AlcoholValue = (decimal)resultValid,
-                                IsDrunkNotification = ((resultValid > 0.00) ? true : false),
+                                IsDrunkNotification = resultValid > 0.00,
                                 Hostname = _settings.HostName ?? "Неизвестный объект",
                                 Timestamp = receivedHistory.DateTime,
                                 ManyFaces = receivedHistory.ManyFaces

@@ -119,12 +119,10 @@ namespace local_api.Controllers
                     if (!user.Name.StartsWith("Градиент") && user.IdTerminal == "")
                     {
                         user.IdTerminal = request.faces[0].PersonId;
-                        var tmp = await UsersDbMethods.GetUserPhotosWithNumber(_currentUser);
-                        var items = tmp;
                         var dto = new Models.Dto.UserWithImages()
                         {
                             User = user,
-                            ImagesWithNumber = items
+                            ImagesWithNumber = await UsersDbMethods.GetUserPhotosWithNumber(_currentUser)
                         };
                         await UsersDbMethods.UpdateUser(dto);
                     }
@@ -231,17 +229,13 @@ namespace local_api.Controllers
             var p = await DbWork.GetExtraPropertiesAndRolesList();
 
             _settings = DbWork.ReadSettings();
-            var OpenTurniketForExtraProperty1 = _settings.OpenTurniketForExtraProperty1;
-            var OpenTurniketForExtraProperty2 = _settings.OpenTurniketForExtraProperty2;
-            var OpenTurniketForExtraProperty3 = _settings.OpenTurniketForExtraProperty3;
-            var OpenTurniketForRoles = _settings.OpenTurniketForRoles;
 
             return Ok(new
             {
-                p1 = new { extraProperty1 = p.ExtraProperty1, selectedProperty1 = OpenTurniketForExtraProperty1 },
-                p2 = new { extraProperty2 = p.ExtraProperty2, selectedProperty2 = OpenTurniketForExtraProperty2 },
-                p3 = new { extraProperty3 = p.ExtraProperty3, selectedProperty3 = OpenTurniketForExtraProperty3 },
-                p4 = new { roles = p.Roles, selectedRoles = OpenTurniketForRoles }
+                p1 = new { extraProperty1 = p.ExtraProperty1, selectedProperty1 = _settings.OpenTurniketForExtraProperty1 },
+                p2 = new { extraProperty2 = p.ExtraProperty2, selectedProperty2 = _settings.OpenTurniketForExtraProperty2 },
+                p3 = new { extraProperty3 = p.ExtraProperty3, selectedProperty3 = _settings.OpenTurniketForExtraProperty3 },
+                p4 = new { roles = p.Roles, selectedRoles = _settings.OpenTurniketForRoles }
             });
         }
 

@@ -118,7 +118,7 @@ namespace local_api.Controllers
             }
             try
             {
-                bool removeRes = await UsersDbMethods.RemoveUserById(userId);
+                await UsersDbMethods.RemoveUserById(userId);
                 _logger.LogInformation("UserController, DeleteUser. Пользователь с id " + userId + " успешно удален");
                 return Ok();
             }
@@ -166,7 +166,7 @@ namespace local_api.Controllers
 
             try
             {
-                bool removeRes = await UsersDbMethods.RemoveUsers(userIds);
+                await UsersDbMethods.RemoveUsers(userIds);
                 _logger.LogInformation("UserController, DeleteUsers. Пользователи успешно удалены: {@UserIds}", userIds);
 
                 return Ok();
@@ -292,10 +292,9 @@ namespace local_api.Controllers
         [Authorize(Roles = "Admin,Operator")]
         public async Task<IActionResult> UpdateUser(FaceModel user)
         {
-            var usersdb = UsersDbMethods.CreateUserFromFace(user);
             var userWithImages = new UserWithImages
             {
-                User = usersdb,
+                User = UsersDbMethods.CreateUserFromFace(user),
                 ImagesWithNumber = user.Photos
             };
 
@@ -355,10 +354,9 @@ namespace local_api.Controllers
                 return BadRequest("User not found");
             }
 
-            var usersdb = user;
             var userWithImages = new UserWithImages
             {
-                User = usersdb,
+                User = user,
                 ImagesWithNumber = request.Photos
             };
 
@@ -614,7 +612,7 @@ namespace local_api.Controllers
 
                 if (tabletResponse != null && tabletResponse.status == 0)
                 {
-                    tabletId = tabletResponse!.data.PersonId;
+                    tabletId = tabletResponse.data.PersonId;
                 }
                 else
                 {

@@ -8,9 +8,7 @@ namespace local_api.Service
     {
         public static async Task<string[]> GetSettingsNew()
         {
-            var settingsApp = await DbWork.GetSettings();
-
-            var settings = settingsApp;
+            var settings = await DbWork.GetSettings();
             string url = settings.AlcotesterAddress;
             // The breathalyzer answers this getInf command with an object whose Analyzer element
             // carries SN and ValidationDate.

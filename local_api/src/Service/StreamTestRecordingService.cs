@@ -116,7 +116,7 @@ namespace local_api.Service
             p.Start();
             
             string output             = await p.StandardOutput.ReadToEndAsync();
-            string error              = await p.StandardError.ReadToEndAsync();
+            await p.StandardError.ReadToEndAsync();
             await p.WaitForExitAsync();
             
             // Преобразовываем результат в вещественное число
@@ -133,7 +133,7 @@ namespace local_api.Service
             await _videoRecordingLock.WaitAsync();
             try
             {
-                if (isStartRecording == true)
+                if (isStartRecording)
                 {
                     // Берем 5 секунд раньше начала для корректного обрезания в начале
                     seconds -= 5.0;

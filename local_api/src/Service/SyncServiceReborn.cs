@@ -472,17 +472,6 @@ namespace local_api.Service
             var videos = await DbWork.GetNotSyncedHistoryVideos();
             var history = await DbWork.GetSyncHistory();
 
-            var videosCount = 0;
-            var eventsCount = 0;
-            if (videos != null)
-            {
-                videosCount = videos.Count();
-            }
-            if (history != null)
-            {
-                eventsCount = history.Count();
-            }
-
             // Маппинг через рефлексию
             var dto = new ComplexInfoDto();
 

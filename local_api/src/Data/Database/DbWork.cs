@@ -838,7 +838,7 @@ public class DbWork
 
         // New ids and modified ids come from disjoint filters, so Distinct only guards against
         // duplicates coming from the server list.
-        var result = newIds.ToList().Distinct().ToList();
+        var result = newIds.Distinct().ToList();
 
         return result;
     }

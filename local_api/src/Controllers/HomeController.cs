@@ -226,16 +226,16 @@ namespace local_api.Controllers
         [HttpGet]
         public async Task<IActionResult> GetExtraPropertyAndRolesList()
         {
-            var p = await DbWork.GetExtraPropertiesAndRolesList();
+            var properties = await DbWork.GetExtraPropertiesAndRolesList();
 
             _settings = DbWork.ReadSettings();
 
             return Ok(new
             {
-                p1 = new { extraProperty1 = p.ExtraProperty1, selectedProperty1 = _settings.OpenTurniketForExtraProperty1 },
-                p2 = new { extraProperty2 = p.ExtraProperty2, selectedProperty2 = _settings.OpenTurniketForExtraProperty2 },
-                p3 = new { extraProperty3 = p.ExtraProperty3, selectedProperty3 = _settings.OpenTurniketForExtraProperty3 },
-                p4 = new { roles = p.Roles, selectedRoles = _settings.OpenTurniketForRoles }
+                p1 = new { extraProperty1 = properties.ExtraProperty1, selectedProperty1 = _settings.OpenTurniketForExtraProperty1 },
+                p2 = new { extraProperty2 = properties.ExtraProperty2, selectedProperty2 = _settings.OpenTurniketForExtraProperty2 },
+                p3 = new { extraProperty3 = properties.ExtraProperty3, selectedProperty3 = _settings.OpenTurniketForExtraProperty3 },
+                p4 = new { roles = properties.Roles, selectedRoles = _settings.OpenTurniketForRoles }
             });
         }
 

@@ -460,7 +460,7 @@ namespace local_api.Service
             _logger.LogInformation("Synchronization. Конец SyncComplexInfo");
         }
 
-        private async Task<ComplexInfoDto> BuildLocalComplexInfo(Settings s)
+        private async Task<ComplexInfoDto> BuildLocalComplexInfo(Settings settings)
         {
             using var scope = ServiceActivator.GetScope(null);
 
@@ -485,7 +485,7 @@ namespace local_api.Service
             {
                 if (destProps.TryGetValue(p.Name, out var dstProp) && dstProp.CanWrite)
                 {
-                    var value = p.GetValue(s);
+                    var value = p.GetValue(settings);
                     dstProp.SetValue(dto, value);
                 }
             }

@@ -653,10 +653,10 @@ public class DbWork
             
             var jsonString = await File.ReadAllTextAsync(filePath);
             
-            var model1 = System.Text.Json.JsonSerializer.Deserialize<TabletEventModel>(jsonString);
+            var tabletEvent = System.Text.Json.JsonSerializer.Deserialize<TabletEventModel>(jsonString);
             // The JSON must hold at least one face. A null result or an empty faces array throws
             // here.
-            var userRequest = model1!.faces[0];
+            var userRequest = tabletEvent!.faces[0];
             
             //пользователь
             var user = UsersDbMethods.CreateUserFromFace(userRequest);
@@ -683,8 +683,8 @@ public class DbWork
             
             var jsonString = await File.ReadAllTextAsync(filePath);
             
-            var model1 = System.Text.Json.JsonSerializer.Deserialize<TabletEventModel>(jsonString);
-            var userRequest = model1!.faces[0];
+            var tabletEvent = System.Text.Json.JsonSerializer.Deserialize<TabletEventModel>(jsonString);
+            var userRequest = tabletEvent!.faces[0];
             
             //пользователь
             var user = UsersDbMethods.CreateUserFromFace(userRequest);
